@@ -27,6 +27,7 @@ namespace EvnoBex
         /// Ordinal comparison, so keys match character for character, including the case of the
         /// world name.
         /// </summary>
+        // One entry per destination, in the form "world|x,y,z".
         static readonly HashSet<string> Keys = new HashSet<string>(System.StringComparer.Ordinal);
         /// <summary>
         /// Set before reading, so a failed read is never retried this session.

@@ -42,6 +42,7 @@ namespace EvnoBex
             typeof(PortalGuard),
             typeof(PortalLockdown),
             typeof(CorpseRun),
+            typeof(CorpseWard),
             typeof(ConcealedPortals),
             typeof(PortalHealth)
         };
@@ -64,10 +65,10 @@ namespace EvnoBex
         {
             try
             {
-                Configuration.enableCustomVFX.SettingChanged += (s, e) => PortalBehaviorPatch.RefreshLoadedPortals(restartLiveVFX: false);
-                Configuration.vfxColour.SettingChanged += (s, e) => PortalBehaviorPatch.RefreshLoadedPortals(restartLiveVFX: true);
-                Configuration.vfxOrbHeightOffset.SettingChanged += (s, e) => PortalBehaviorPatch.RefreshLoadedPortals(restartLiveVFX: true);
-                Configuration.vfxTintPortalFrame.SettingChanged += (s, e) => PortalBehaviorPatch.RefreshLoadedPortals(restartLiveVFX: false);
+                Configuration.enableCustomVFX.SettingChanged += (s, e) => PortalBehaviorPatch.RefreshLoadedPortals(false);
+                Configuration.vfxColour.SettingChanged += (s, e) => PortalBehaviorPatch.RefreshLoadedPortals(true);
+                Configuration.vfxOrbHeightOffset.SettingChanged += (s, e) => PortalBehaviorPatch.RefreshLoadedPortals(true);
+                Configuration.vfxTintPortalFrame.SettingChanged += (s, e) => PortalBehaviorPatch.RefreshLoadedPortals(false);
                 Configuration.selfHealingPortals.SettingChanged += (s, e) => PortalGuard.RefreshLoadedPortals();
             }
             catch (Exception e)
@@ -109,7 +110,7 @@ namespace EvnoBex
             {
                 try
                 {
-                    _harmony.PatchAll(t);
+                    _harmony.CreateClassProcessor(t).Patch();
                     Log.LogInfo($"{PluginName}: Patched {t.Name} successfully.");
                 }
                 catch (Exception e)

@@ -198,7 +198,7 @@ namespace EvnoBex
                 return;
             }
 
-            List<ZDO> portals = PlacementPatch.GetAllPortals(includeDungeon: true, includeCorpseGates: true);
+            List<ZDO> portals = PlacementPatch.GetAllPortals(true, true);
             GroundProbe probe = GroundProbe.Ready ? new GroundProbe() : null;
             List<ZoneSystem.LocationInstance> locations = LocationList();
             List<string> offeredIcons = GalrotroPinLibrary.Names();

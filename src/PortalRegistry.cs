@@ -265,7 +265,7 @@ namespace EvnoBex
             try
             {
                 if (ZDOMan.instance == null) { return; }
-                string blob = Encode(PlacementPatch.GetAllPortals(alsoLoaded: false, savedSaw: false));
+                string blob = Encode(PlacementPatch.GetAllPortals(false, false));
                 if (!force && blob == SyncedIndex.Value) { return; }
                 SyncedIndex.Value = blob;
                 Configuration.LogDebug($"Published portal index ({blob.Length} chars, {_lastNamedCount}/{_lastPortalCount} owners named){(force ? " - startup backfill." : ".")}");

@@ -250,7 +250,7 @@ namespace EvnoBex
         private static int SweepScattered()
         {
             int removed = 0;
-            foreach (ZDO zdo in PlacementPatch.GetAllPortals(includeUnpowered: false, includeCorpse: false))
+            foreach (ZDO zdo in PlacementPatch.GetAllPortals(false, false))
             {
                 if (zdo == null || !zdo.IsValid() || !zdo.GetBool(ScatterKey, false)) continue;
                 try

@@ -971,6 +971,7 @@ namespace EvnoBex
                     PortalBehaviorPatch.ClearArrival();
                     return false;
                 }
+                CorpseWard.OnTripStarted();
                 Game.instance.IncrementPlayerStat(PlayerStatType.PortalsUsed, 1f, false);
                 Configuration.LogDebug($"Corpse run: travelling to the grave gate at {target}.");
                 return true;

@@ -1,0 +1,4 @@
+using Xunit;
+
+// The stand-in world is static: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
