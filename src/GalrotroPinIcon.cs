@@ -276,7 +276,7 @@ public static class GalrotroPinIcon
         try
         {
             var bytes = File.ReadAllBytes(path);
-            var tex = new Texture2D(2, 2, TextureFormat.RGBA32, false) { wrapMode = TextureWrapMode.Clamp, filterMode = FilterMode.Bilinear, hideFlags = HideFlags.HideAndDontSave };
+            var tex = new Texture2D(2, 2, TextureFormat.RGBA32, false) { wrapMode = TextureWrapMode.Clamp, filterMode = UnityEngine.FilterMode.Bilinear, hideFlags = HideFlags.HideAndDontSave };
             PortalUIManager.LoadImageViaReflection(tex, bytes, true);
 
             // Nothing draws a map icon bigger than 48 pixels, so a much larger picture only costs video memory.
@@ -376,7 +376,7 @@ public static class GalrotroPinIcon
         var tex = new Texture2D(size, size, TextureFormat.RGBA32, false)
         {
             wrapMode = TextureWrapMode.Clamp,
-            filterMode = FilterMode.Bilinear,
+            filterMode = UnityEngine.FilterMode.Bilinear,
             hideFlags = HideFlags.HideAndDontSave,
         };
         tex.SetPixels(pixels);
