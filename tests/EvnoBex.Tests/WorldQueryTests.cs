@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using EvnoBex;
 using UnityEngine;
@@ -8,24 +7,16 @@ using Xunit;
 
 namespace EvnoBex.Tests;
 
-// PortalPlacement, GroundProbe, ZdoQuery, ZoneCompat and ObstacleField over a dedicated server's stand-in world.
+// PortalPlacement, GroundProbe, ZdoQuery, ZoneCompat and ObstacleField over a dedicated server's stand-in world, plug-in loaded.
 public class WorldQueryTests : IDisposable
 {
     private static readonly int Rock = "rock".GetStableHashCode();
     private static readonly int Tomb = "Player_tombstone".GetStableHashCode();
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "evnobex-wq-" + Guid.NewGuid().ToString("N"));
-
-    public WorldQueryTests()
-    {
-        Directory.CreateDirectory(_folder);
-        WorldHost.Start(WorldRole.Dedicated, _folder);
-    }
+    private readonly TestWorld _world = new TestWorld(WorldRole.Dedicated);
 
     public void Dispose()
     {
-        WorldHost.Stop();
-        EngineLoop.Reset();
-        try { Directory.Delete(_folder, true); } catch (IOException) { }
+        _world.Dispose();
     }
 
     [Fact]
