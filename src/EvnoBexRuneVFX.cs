@@ -165,7 +165,7 @@ namespace EvnoBex
                 Renderer r = p.GetComponent<Renderer>();
                 if (r != null)
                 {
-                    r.enabled = visible;
+                    r.enabled = visible && _shown;
                 }
             }
         }

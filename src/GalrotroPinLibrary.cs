@@ -125,6 +125,7 @@ namespace EvnoBex
         public static int ScanServerPack()
         {
             ServerBlobs.Clear();
+            PackEntries.Clear();
             _serverScanned = true;
             try
             {
@@ -753,8 +754,10 @@ namespace EvnoBex
         public static int Reload()
         {
             PackEntries.Clear();
+            GalrotroPinIcon.Reset();
             int count = ScanServerPack();
             PublishCatalogue();
+            Revision++;
             return count;
         }
 

@@ -133,6 +133,7 @@ namespace EvnoBex
 
         private static IEnumerator ScatterRoutine(Terminal.ConsoleEventArgs args, GameObject prefab, int count, float radius)
         {
+            yield return null; // a run that never yields would clear _running before RunScatter stores it, refusing every later scatter
             var placed = new List<Vector3>();
             string creator = "Scattered";
             try { if (Player.m_localPlayer != null) creator = Player.m_localPlayer.GetPlayerName(); } catch { /* fine */ }

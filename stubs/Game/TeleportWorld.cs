@@ -37,6 +37,7 @@ public class TeleportWorld : MonoBehaviour, Interactable, Hoverable
         BoxCollider box = model.AddComponent<BoxCollider>();
         box.center = new Vector3(0f, 1.5f, 0f);
         box.size = new Vector3(2.5f, 3f, 0.5f);
+        m_model.localBounds = new Bounds(box.center, box.size);
         m_proximityRoot = Child("proximity", new Vector3(0f, 1f, 0f)).transform;
         GameObject flames = Child("blue flames", new Vector3(0f, 1.5f, 0f));
         flames.AddComponent<ParticleSystem>().Play();
@@ -44,6 +45,7 @@ public class TeleportWorld : MonoBehaviour, Interactable, Hoverable
         m_target_found = Child("TargetFound", new Vector3(0f, 1.5f, 0f));
         m_target_found.AddComponent<ParticleSystem>().Play();
         m_target_found.SetActive(false);
+        Child("trigger", Vector3.zero).AddComponent<TeleportWorldTrigger>();
     }
 
     private GameObject Child(string name, Vector3 localPos)
@@ -125,4 +127,24 @@ public class TeleportWorld : MonoBehaviour, Interactable, Hoverable
     }
 
     public string GetHoverName() => "$piece_portal";
+}
+
+// The portal's walk-in trigger (the engine raises no trigger events, so entry is checked each frame): the local player stepping into the gate's mouth is sent through.
+public class TeleportWorldTrigger : MonoBehaviour
+{
+    public Vector3 m_size = new Vector3(2f, 3f, 0.6f);
+    private bool m_inside;
+
+    private void Update()
+    {
+        Player player = Player.m_localPlayer;
+        bool inside = false;
+        if (player != null)
+        {
+            Vector3 p = transform.InverseTransformPoint(player.transform.position);
+            inside = Mathf.Abs(p.x) <= m_size.x / 2f && p.y >= -0.5f && p.y <= m_size.y && Mathf.Abs(p.z) <= m_size.z / 2f;
+        }
+        if (inside && !m_inside) GetComponentInParent<TeleportWorld>()?.Teleport(player);
+        m_inside = inside;
+    }
 }

@@ -32,6 +32,7 @@ public static class WorldHost
     public static void Start(WorldRole role, string folder, string worldName = "TestWorld", string playerName = "Tester", Vector3? spawnPoint = null)
     {
         if (Running) Stop();
+        WorldGenerator.Deinitialize();
         ZNet.s_role = role;
         ZNet.s_world = new World { m_name = worldName, m_folder = folder };
         Make<ZNet>();

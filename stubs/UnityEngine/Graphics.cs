@@ -618,6 +618,14 @@ namespace UnityEngine
 
     public static partial class Graphics
     {
+        // Host API: draws source over the whole of dest (nearest sample), e.g. a scene "rendered" from Camera.onPreRender.
+        public static void Blit(Texture source, RenderTexture dest)
+        {
+            for (int y = 0; y < dest.m_height; y++)
+                for (int x = 0; x < dest.m_width; x++)
+                    dest.m_pixels[y * dest.m_width + x] = source.m_pixels[y * source.m_height / dest.m_height * source.m_width + x * source.m_width / dest.m_width];
+        }
+
         internal static void ResetAll()
         {
             Camera.s_all.Clear();

@@ -54,6 +54,11 @@ namespace EvnoBex.Tests
             EngineLoop.Reset();
             new Harmony(Plugin.PluginGUID).UnpatchAll(Plugin.PluginGUID);
             ManualLogSource.ClearLines();
+            // The favourites are read once per process: each test starts as a fresh process would.
+            AccessTools.Field(typeof(Favorites), "_loaded").SetValue(null, false);
+            ((HashSet<string>)AccessTools.Field(typeof(Favorites), "Keys").GetValue(null)).Clear();
+            // The portal index is a static synced value: no world's index is left for the next.
+            if (Configuration.configSync != null) PortalRegistry.SyncedIndex.Value = "";
         }
 
         public void Dispose()
