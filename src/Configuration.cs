@@ -138,7 +138,7 @@ namespace EvnoBex
             anchoredEnvironment = B(Photos, nameof(anchoredEnvironment), true, "Photos and previews use the weather and light at the portal.");
             anchoredSpawning = B(Photos, nameof(anchoredSpawning), false, "Creatures spawn around a previewed portal as if a player stood there.");
             cameraResolution = B(Photos, nameof(cameraResolution), "640x360", "Size of portal photos and live previews.", new AcceptableValueList<string>("480x270", "640x360", "960x540", "1280x720"));
-            anchorRing = B(Photos, nameof(anchorRing), 2, "Zones kept loaded each way around a previewed portal.", new AcceptableValueRange<int>(0, 4));
+            anchorRing = B(Photos, nameof(anchorRing), 1, "Zones kept loaded each way around a previewed portal.", new AcceptableValueRange<int>(0, 4));
             anchorSettleRadius = B(Photos, nameof(anchorSettleRadius), 32f, "Metres around a previewed portal whose terrain must be built before the picture is taken.", new AcceptableValueRange<float>(4f, 256f));
             anchorTimeoutSeconds = B(Photos, nameof(anchorTimeoutSeconds), 8f, "Seconds to wait for the area around a previewed portal to load.", new AcceptableValueRange<float>(1f, 60f));
 
@@ -249,7 +249,7 @@ namespace EvnoBex
             }
         }
 
-        public static int AnchorRingSafe => anchorRing == null ? 2 : Mathf.Clamp(anchorRing.Value, 0, 4);
+        public static int AnchorRingSafe => anchorRing == null ? 1 : Mathf.Clamp(anchorRing.Value, 0, 4);
 
         public static float AnchorSettleRadiusSafe => anchorSettleRadius == null ? 32f : Mathf.Clamp(anchorSettleRadius.Value, 4f, 256f);
 

@@ -121,7 +121,7 @@ namespace EvnoBex
             return Mathf.Sqrt(ex * ex + ey * ey);
         }
 
-        static Texture2D Make(int width, int height, Color[] pixels, string name)
+        internal static Texture2D Make(int width, int height, Color[] pixels, string name)
         {
             var tex = new Texture2D(width, height, TextureFormat.RGBA32, false)
             {

@@ -250,16 +250,7 @@ namespace EvnoBex
             for (int y = 0; y < height; y++)
                 for (int x = 0; x < width; x++)
                     pixels[y * width + x] = pixel(x, y);
-            var tex = new Texture2D(width, height, TextureFormat.RGBA32, false)
-            {
-                name = name,
-                wrapMode = TextureWrapMode.Clamp,
-                filterMode = UnityEngine.FilterMode.Bilinear,
-                hideFlags = HideFlags.HideAndDontSave,
-            };
-            tex.SetPixels(pixels);
-            tex.Apply(false);
-            return tex;
+            return GalrotroRuneTexture.Make(width, height, pixels, name);
         }
     }
 }

@@ -99,12 +99,16 @@ public class ZNetScene : MonoBehaviour
         }
     }
 
-    // True when every ZDO of known prefab in the point's zone and its neighbours has its instance.
+    // True when the point's zone and its neighbours are loaded and every ZDO of known prefab there has its instance.
     public bool IsAreaReady(Vector3 point)
     {
-        if (ZDOMan.instance == null) return false;
+        if (ZDOMan.instance == null || ZoneSystem.instance == null) return false;
+        Vector2s zone = ZoneSystem.GetZone(point);
+        for (int y = zone.y - 1; y <= zone.y + 1; y++)
+            for (int x = zone.x - 1; x <= zone.x + 1; x++)
+                if (!ZoneSystem.instance.IsZoneLoaded(new Vector2s(x, y))) return false;
         List<ZDO> near = new List<ZDO>();
-        ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(point), 1, 0, near);
+        ZDOMan.instance.FindSectorObjects(zone, 1, 0, near);
         foreach (ZDO zdo in near)
         {
             if (GetPrefab(zdo.GetPrefab()) != null && FindInstance(zdo) == null) return false;

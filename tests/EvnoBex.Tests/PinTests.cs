@@ -1,20 +1,15 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace EvnoBex.Tests
 {
     // Jobs 14 (map pins) and 15 (the shared icon library).
     public class PinTests
     {
-        private readonly ITestOutputHelper _out;
-        public PinTests(ITestOutputHelper o) { _out = o; }
-
         private static string PluginDir => Path.GetDirectoryName(Plugin.Instance.Info.Location);
 
         // A real PNG of w x h pixels in one colour, or of random pixels (poorly compressible, so large).
@@ -39,9 +34,9 @@ namespace EvnoBex.Tests
         }
 
         // The server restarts, so it scans its icon folder at start.
-        private static void Restart(TestWorld world, WorldRole role = WorldRole.Host)
+        private static void Restart(TestWorld world)
         {
-            WorldHost.Start(role, Path.Combine(world.Folder, "worlds"));
+            WorldHost.Start(WorldRole.Host, Path.Combine(world.Folder, "worlds"));
             WorldHost.Run(2);
         }
 
@@ -143,7 +138,7 @@ namespace EvnoBex.Tests
             Assert.True(TestWorld.Logged("asks for the map icon 'star', which is not installed here"));
             Icon("star", Png(20, 20, Color.red));
             world.Command("galrotro_pinreload");
-            world.RunFor(Configuration.portalIndexRefreshSeconds.Value + 3f);
+            world.RunFor(3f);
             Assert.Equal("Icon4 20x20 1000", Looks(PinsNamed("Alpha").Single()));
 
             // The setting off removes only this plug-in's pins; on again brings them back.
@@ -166,21 +161,157 @@ namespace EvnoBex.Tests
             world.Run(3);
             Player.m_localPlayer.transform.position = new Vector3(200f, WorldGenerator.instance.GetHeight(200f, 200f), 200f);
             world.RunFor(3f);
+            Assert.False(PortalUIManager.IsSelectUIVisible());
             Assert.Single(PinsNamed("Bravo"));
             Assert.Single(PinsNamed("Home"));
             Assert.Empty(EngineLoop.Exceptions);
         }
 
+        private static string CachePath(string hash) => Path.Combine(Paths.ConfigPath, "EvnoBex", "pincache", hash + ".png");
+
+        // Delivers the server's synced values to a client world as its server sends them.
+        private static void FromServer(ZPackage configSync) => WorldHost.DeliverFromPeer(WorldHost.ServerPeer, Configuration.configSync.RpcName, configSync);
+
+        private static ZPackage Catalogue(byte version, string name, string hash, int length)
+        {
+            var pkg = new ZPackage();
+            pkg.Write(version);
+            pkg.Write(1);
+            pkg.Write(name);
+            pkg.Write(hash);
+            pkg.Write(16);
+            pkg.Write(16);
+            pkg.Write(length);
+            return ServerSync.ConfigSync.Pack(false, new Dictionary<string, string> { ["pincatalogue"] = pkg.GetBase64() });
+        }
+
+        // Job 15: a client lacking an icon asks the server for it, the server answers in 16 KB chunks, the client checks and caches it and its pin shows it.
         [Fact]
-        public void Explore()
+        public void ClientFetchesAMissingIconFromTheServerAndCachesIt()
+        {
+            byte[] png = Png(100, 100, Color.white, noiseSeed: 7);
+            string hash;
+            ZPackage joined;
+            List<ZNetPeer.SentRpc> chunks;
+            using (var server = new TestWorld())
+            {
+                Icon("mosaic", png);
+                Restart(server);
+                Portal("Alpha", 30f, 0f, "mosaic");
+                server.RunFor(4f);
+                ZNetPeer peer = WorldHost.AddPeer("Remote", "remote.host", false, Vector3.zero);
+                joined = (ZPackage)Sent(peer, Configuration.configSync.RpcName).Single().m_args[0];
+                hash = GalrotroPinLibrary.Find("mosaic").Hash;
+                WorldHost.DeliverFromPeer(peer, "EvnoBex_PinFetch", Hash(hash));
+                server.Run(10);
+                chunks = Sent(peer, "EvnoBex_PinChunk");
+                Assert.Equal((png.Length + 16383) / 16384, chunks.Count);
+                Assert.True(chunks.Count > 1);
+            }
+
+            using var client = new TestWorld(WorldRole.Client);
+            FromServer(joined);
+            client.RunFor(4f);
+            var fetch = Assert.Single(Sent(WorldHost.ServerPeer, "EvnoBex_PinFetch"));
+            Assert.Equal(hash, ((ZPackage)fetch.m_args[0]).ReadString());
+            foreach (var chunk in chunks) WorldHost.DeliverFromPeer(WorldHost.ServerPeer, "EvnoBex_PinChunk", chunk.m_args);
+            Assert.Equal(png, File.ReadAllBytes(CachePath(hash)));
+            client.RunFor(3f);
+            Assert.StartsWith("Icon4 100x100", Looks(Assert.Single(PinsNamed("Alpha"))));
+            Assert.Empty(EngineLoop.Exceptions);
+        }
+
+        // Job 15, the client's checks: a chunked file that does not hash as promised, an icon said to be too large, a catalogue of another version.
+        [Fact]
+        public void ClientRejectsWhatTheCatalogueDoesNotPromise()
+        {
+            using var client = new TestWorld(WorldRole.Client);
+            byte[] promised = Png(16, 16, Color.red), other = Png(16, 16, Color.blue);
+            string hash = GalrotroPinLibrary.HashOf(promised);
+            FromServer(Catalogue(1, "red", hash, promised.Length));
+            client.RunFor(4f);
+            Assert.Single(Sent(WorldHost.ServerPeer, "EvnoBex_PinFetch"));
+            var chunk = new ZPackage();
+            chunk.Write(hash);
+            chunk.Write(0);
+            chunk.Write(1);
+            chunk.Write(other);
+            WorldHost.DeliverFromPeer(WorldHost.ServerPeer, "EvnoBex_PinChunk", chunk);
+            Assert.True(TestWorld.Logged("a downloaded icon did not match its hash and was discarded"));
+            Assert.False(File.Exists(CachePath(hash)));
+
+            WorldHost.ServerPeer.m_sentRpcs.Clear();
+            FromServer(Catalogue(1, "huge", "00112233aabbccdd", 97 * 1024));
+            client.RunFor(3f);
+            Assert.Empty(Sent(WorldHost.ServerPeer, "EvnoBex_PinFetch"));
+            Assert.True(TestWorld.Logged("not fetching 'huge' - the server says it is 97 KB"));
+
+            FromServer(Catalogue(2, "red", hash, promised.Length));
+            client.RunFor(3f);
+            Assert.Empty(GalrotroPinLibrary.Names());
+            Assert.True(TestWorld.Logged("the server's icon catalogue is format 2, not 1"));
+            Assert.Empty(EngineLoop.Exceptions);
+        }
+
+        // Job 15: the hosting server offers only real PNGs within the limits, at most 64; a restart forgets removed files; sharing off offers nothing.
+        [Fact]
+        public void ServerOffersOnlyValidIconsWithinTheLimits()
         {
             using var world = new TestWorld();
-            Configuration.debugLogging.Value = true;
-            Portal("Alpha", 30f, 0f);
-            world.RunFor(6f);
-            foreach (var p in Minimap.instance.GetPins()) _out.WriteLine(p.m_name + " " + Looks(p));
-            _out.WriteLine(string.Join("\n", TestWorld.Log.TakeLast(30)));
-            _out.WriteLine(string.Join("\n", EngineLoop.Exceptions));
+            for (int i = 0; i < 66; i++) Icon("ok" + i, Png(4, 4, Color.red));
+            Icon("heavy", new byte[97 * 1024]);
+            Icon("text", System.Text.Encoding.ASCII.GetBytes("not a picture, only a name ending in .png"));
+            Icon("wide", Png(300, 8, Color.red));
+            string gone = Icon(null, Png(8, 8, Color.green));
+            Assert.Contains("galrotro_pinreload: now offering 64 map icon(s).", world.Command("galrotro_pinreload"));
+            Assert.Equal(64, GalrotroPinLibrary.Names().Count);
+            Assert.True(TestWorld.Logged("the icon pack holds more than 64 PNGs"));
+            Assert.True(TestWorld.Logged("not offering 'heavy.png' - 97 KB is over the 96 KB limit"));
+            Assert.True(TestWorld.Logged("not offering 'text.png' - it is not a readable PNG"));
+            Assert.True(TestWorld.Logged("not offering 'wide.png' - 300x8 is over the 256x256 limit"));
+            Assert.Contains("EvnoBexPin", GalrotroPinLibrary.Names());
+
+            File.Delete(gone);
+            Restart(world);
+            Assert.DoesNotContain("EvnoBexPin", GalrotroPinLibrary.Names());
+
+            Configuration.shareIconsFromServer.Value = false;
+            world.Command("galrotro_pinreload");
+            Assert.Equal("", GalrotroPinLibrary.SyncedCatalogue.Value);
+            Assert.Empty(GalrotroPinLibrary.Names());
+            ZNetPeer peer = WorldHost.AddPeer("Remote", "remote.host", false, Vector3.zero);
+            WorldHost.DeliverFromPeer(peer, "EvnoBex_PinFetch", Hash(GalrotroPinLibrary.HashOf(File.ReadAllBytes(Path.Combine(PluginDir, "EvnoBexPins", "ok1.png")))));
+            world.Run(5);
+            Assert.Empty(Sent(peer, "EvnoBex_PinChunk"));
+            Assert.Empty(EngineLoop.Exceptions);
+        }
+
+        // Job 15: galrotro_pinreload on the host, from an admin and a non-admin peer, and typed on a client.
+        [Fact]
+        public void PinReloadRescansForTheHostAndAdminsOnly()
+        {
+            using (var server = new TestWorld())
+            {
+                Icon("star", Png(20, 20, Color.red));
+                Assert.Contains("galrotro_pinreload: now offering 1 map icon(s).", server.Command("galrotro_pinreload"));
+                ZNetPeer admin = WorldHost.AddPeer("Boss", "boss.host", true, Vector3.zero);
+                ZNetPeer guest = WorldHost.AddPeer("Guest", "guest.host", false, Vector3.zero);
+                Icon("moon", Png(20, 20, Color.blue));
+                WorldHost.DeliverFromPeer(guest, "EvnoBex_PinReload");
+                WorldHost.DeliverFromPeer(admin, "EvnoBex_PinReload");
+                Assert.Equal(-1, Sent(guest, "EvnoBex_PinReloaded").Single().m_args[0]);
+                Assert.Equal(2, Sent(admin, "EvnoBex_PinReloaded").Single().m_args[0]);
+                Assert.True(TestWorld.Logged("refused an icon reload from guest.host - not on the adminlist"));
+            }
+
+            using var client = new TestWorld(WorldRole.Client);
+            Assert.Contains("galrotro_pinreload: asked the server to rescan its icon folder...", client.Command("galrotro_pinreload"));
+            Assert.Single(Sent(WorldHost.ServerPeer, "EvnoBex_PinReload"));
+            WorldHost.DeliverFromPeer(WorldHost.ServerPeer, "EvnoBex_PinReloaded", 2);
+            WorldHost.DeliverFromPeer(WorldHost.ServerPeer, "EvnoBex_PinReloaded", -1);
+            Assert.Equal(new[] { "galrotro_pinreload: the server is now offering 2 map icon(s). Players receive any they are missing on their next login.",
+                                 "galrotro_pinreload: the server refused - you are not on its adminlist." }, global::Console.instance.m_lines.TakeLast(2));
+            Assert.Empty(EngineLoop.Exceptions);
         }
     }
 }

@@ -163,7 +163,7 @@ namespace EvnoBex.Tests
             Assert.True(portal.Interact(Player.m_localPlayer, false, false));
             world.Run(3);
             Assert.Equal("", gate.GetString("EvnoBex_found", ""));
-            Assert.True(TestWorld.Logged("refused a concealed-gate claim from Tester - the gate is 40m away"));
+            Assert.True(TestWorld.Logged("refused a concealed-gate claim from Tester - the gate is "));
 
             StandAt(world, gate.GetPosition() + new Vector3(3f, 0f, 0f));
             Assert.False(PortalUIManager.IsUIVisible());

@@ -54,11 +54,14 @@ namespace EvnoBex.Tests
             EngineLoop.Reset();
             new Harmony(Plugin.PluginGUID).UnpatchAll(Plugin.PluginGUID);
             ManualLogSource.ClearLines();
+            UnityEngine.Random.InitState(1234);
             // The favourites are read once per process: each test starts as a fresh process would.
             AccessTools.Field(typeof(Favorites), "_loaded").SetValue(null, false);
             ((HashSet<string>)AccessTools.Field(typeof(Favorites), "Keys").GetValue(null)).Clear();
-            // The portal index is a static synced value: no world's index is left for the next.
-            if (Configuration.configSync != null) PortalRegistry.SyncedIndex.Value = "";
+            // The portal index and icon catalogue are static synced values: no world's are left for the next.
+            if (Configuration.configSync == null) return;
+            PortalRegistry.SyncedIndex.Value = "";
+            GalrotroPinLibrary.SyncedCatalogue.Value = "";
         }
 
         public void Dispose()
