@@ -388,6 +388,16 @@ namespace UnityEngine
         public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(max, p));
         public float SqrDistance(Vector3 p) => (ClosestPoint(p) - p).sqrMagnitude;
         public override string ToString() => $"Center: {m_center}, Extents: {m_extents}";
+        // The world box around this local box's eight corners as placed by t.
+        internal Bounds ToWorld(Transform t)
+        {
+            var b = new Bounds(t.TransformPoint(min), Vector3.zero);
+            for (int i = 1; i < 8; i++)
+            {
+                b.Encapsulate(t.TransformPoint(new Vector3((i & 1) != 0 ? max.x : min.x, (i & 2) != 0 ? max.y : min.y, (i & 4) != 0 ? max.z : min.z)));
+            }
+            return b;
+        }
     }
 
     public class Renderer : Component
@@ -402,19 +412,7 @@ namespace UnityEngine
         public bool isVisible => enabled && gameObject.activeInHierarchy;
         // Local-space box the world bounds are made from (a unit cube unless set).
         public Bounds localBounds { get; set; } = new Bounds(Vector3.zero, Vector3.one);
-        public Bounds bounds
-        {
-            get
-            {
-                Bounds lb = localBounds;
-                var b = new Bounds(transform.TransformPoint(lb.min), Vector3.zero);
-                for (int i = 1; i < 8; i++)
-                {
-                    b.Encapsulate(transform.TransformPoint(new Vector3((i & 1) != 0 ? lb.max.x : lb.min.x, (i & 2) != 0 ? lb.max.y : lb.min.y, (i & 4) != 0 ? lb.max.z : lb.min.z)));
-                }
-                return b;
-            }
-        }
+        public Bounds bounds => localBounds.ToWorld(transform);
         public Material sharedMaterial { get => m_shared.Length > 0 ? m_shared[0] : null; set { m_shared = new[] { value }; m_instanced = false; } }
         public Material[] sharedMaterials { get => (Material[])m_shared.Clone(); set { m_shared = (Material[])value.Clone(); m_instanced = false; } }
         // The renderer's own copies: made from the shared materials on first use.

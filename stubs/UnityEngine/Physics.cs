@@ -50,19 +50,7 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         internal virtual Bounds LocalBox => new Bounds(Vector3.zero, Vector3.one);
-        public Bounds bounds
-        {
-            get
-            {
-                Bounds lb = LocalBox;
-                var b = new Bounds(transform.TransformPoint(lb.min), Vector3.zero);
-                for (int i = 1; i < 8; i++)
-                {
-                    b.Encapsulate(transform.TransformPoint(new Vector3((i & 1) != 0 ? lb.max.x : lb.min.x, (i & 2) != 0 ? lb.max.y : lb.min.y, (i & 4) != 0 ? lb.max.z : lb.min.z)));
-                }
-                return b;
-            }
-        }
+        public Bounds bounds => LocalBox.ToWorld(transform);
         public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
     }
 
