@@ -234,8 +234,8 @@ namespace EvnoBex
         /// </summary>
         public static void OnZNetStart()
         {
-            if (ZNet.instance == null || !ZNet.instance.IsServer()) { return; }
             if (_serverRoutine != null) { Plugin.Instance.StopCoroutine(_serverRoutine); }
+            if (ZNet.instance == null || !ZNet.instance.IsServer()) { return; }
             _serverRoutine = Plugin.Instance.StartCoroutine(ServerIndexRoutine());
         }
 

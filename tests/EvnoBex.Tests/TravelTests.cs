@@ -115,6 +115,21 @@ namespace EvnoBex.Tests
             }
         }
 
+        // Job 4: a host's publisher stops with its world, so a client joined later in the same game keeps the server's list.
+        [Fact]
+        public void AClientAfterAHostedWorldKeepsTheServersIndex()
+        {
+            using var world = new TestWorld();
+            Portal("Alpha", 30f, 0f);
+            world.RunFor(4f);
+            WorldHost.Stop();
+            WorldHost.Start(WorldRole.Client, Path.Combine(world.Folder, "client"));
+            WorldHost.AddServerZDO("portal_wood", new Vector3(40f, 60f, 0f), Quaternion.identity).Set(ZDOVars.s_tag, "Nearby");
+            ServerSends(Blob(1, new[] { (new ZDOID(7L, 1u), "Remote", new Vector3(900f, 40f, 900f), false) }));
+            world.RunFor(Configuration.portalIndexRefreshSeconds.Value + 1f);
+            Assert.Equal(new[] { "Remote" }, PortalRegistry.GetEntries().Select(e => e.Tag));
+        }
+
         // Job 5: walking up opens the selector; it lists the others, searches, shows details and travels; the arrival gate stays shut.
         [Fact]
         public void WalkingUpOpensTheSelectorWhichTravelsToTheChosenPortal()
