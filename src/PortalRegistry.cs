@@ -230,7 +230,7 @@ namespace EvnoBex
         private static Coroutine _serverRoutine;
 
         /// <summary>
-        /// Server only: (re)starts the routine that publishes the index.
+        /// Stops the previous world's publisher; on a server, starts the routine that publishes the index.
         /// </summary>
         public static void OnZNetStart()
         {
