@@ -402,6 +402,7 @@ namespace EvnoBex
 
         private static bool StartCamera()
         {
+            GameObject go = null;
             try
             {
                 // The size comes from the configured camera resolution.
@@ -414,7 +415,7 @@ namespace EvnoBex
                 _yaw = 0f;
                 _pitch = 0f;
 
-                GameObject go = new GameObject("EvnoBex_LiveCam");
+                go = new GameObject("EvnoBex_LiveCam");
                 Camera cam = go.AddComponent<Camera>();
 
                 Camera source = Camera.main;
@@ -453,7 +454,7 @@ namespace EvnoBex
             catch (Exception e)
             {
                 Plugin.Log.LogError(string.Format("EvnoBex: live preview camera could not be built (non-fatal, the stored picture stands in). Reason: {0}", e));
-                if (_cam != null) UnityEngine.Object.Destroy(_cam.gameObject);
+                if (go != null) UnityEngine.Object.Destroy(go);
                 if (_rt != null) UnityEngine.Object.Destroy(_rt);
                 if (_tex != null) UnityEngine.Object.Destroy(_tex);
                 // Clearing these fields leaves RenderLoop and CurrentTexture with no half-built

@@ -4,6 +4,7 @@ using UnityEngine.PostProcessing;
 using HarmonyLib;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace EvnoBex
 {
@@ -22,6 +23,7 @@ namespace EvnoBex
         private const float FarShotMinDistanceMeters = 250f;
         private static int _registryCursor;
         private static int _remoteCursor;
+        private static int _refreshCursor;
         // Did the last anchored shot actually receive its portal from the server?
         private static bool _lastAnchorReceivedWorld;
 
@@ -499,7 +501,7 @@ namespace EvnoBex
             {
                 foreach (ZDO zdo in GetAllPortals(false, true))
                 {
-                    if (result.Count >= max) break;
+                    if (missingOnly && result.Count >= max) break;
                     if (zdo == null || !zdo.IsValid()) continue;
 
                     if (missingOnly)
@@ -513,6 +515,14 @@ namespace EvnoBex
 
                     TeleportWorld portal = view.GetComponent<TeleportWorld>();
                     if (portal != null) result.Add(portal);
+                }
+
+                // A refresh takes the next `max` loaded portals after the ones it took last time.
+                if (result.Count > max)
+                {
+                    int start = _refreshCursor % result.Count;
+                    _refreshCursor = start + max;
+                    result = result.Skip(start).Concat(result.Take(start)).Take(max).ToList();
                 }
             }
             catch (Exception ex)

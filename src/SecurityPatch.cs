@@ -90,7 +90,7 @@ namespace EvnoBex
             }
         }
 
-        /// <summary>Routes typed portal text into the portal's PIN; only the ZDO owner writes it.</summary>
+        /// <summary>Routes typed portal text into the portal's PIN, claiming the ZDO before writing it.</summary>
         [HarmonyPatch(typeof(TeleportWorld), "SetText")]
         [HarmonyPrefix]
         public static bool TeleportWorld_SetText_Prefix(TeleportWorld __instance, string text)
@@ -100,8 +100,9 @@ namespace EvnoBex
                 if (SkippedPortals.IsSkipped(__instance)) return true;
 
                 ZNetView znv = __instance.GetComponent<ZNetView>();
-                if (znv != null && znv.IsValid() && znv.IsOwner())
+                if (znv != null && znv.IsValid())
                 {
+                    if (!znv.IsOwner()) znv.ClaimOwnership();
                     znv.GetZDO().Set("PortalPIN", text);
                     Player.m_localPlayer.Message(MessageHud.MessageType.Center, string.IsNullOrEmpty(text) ? "Portal lock removed." : "Portal PIN set.");
                 }

@@ -73,8 +73,7 @@ namespace EvnoBex
                     break;
             }
 
-            if (trader != null)
-                Watched.Remove(trader);
+            Watched.Remove(trader);
         }
 
         /// <summary>

@@ -338,6 +338,7 @@ namespace EvnoBex
                     Configuration.LogDebug($"Corpse run: the sweep found tombstone {tombstone} for player {playerId}, but it is {TimeSpan.FromTicks(deathAgeTicks).TotalMinutes:0} game-minutes old - no gate.");
                     continue;
                 }
+                LastSeenTombstone[playerId] = tombstone;
                 Pending[playerId] = new PendingGate { Tombstone = tombstone, Remaining = SettleSeconds, HasSpawn = false, Spawn = Vector3.zero };
                 Configuration.LogDebug($"Corpse run: the sweep found an unreported tombstone {tombstone} for player {playerId}.");
             }

@@ -200,11 +200,11 @@ namespace EvnoBex.Tests
         }
 
         // Job 22: the sweep finds a connected player's newest unreported grave; one older than CorpseRunMaxGraveAgeMinutes, or
-        // one without a time of death, gets no gate.
+        // one without a time of death, gets no gate; a swept grave gets its gate once.
         [Fact]
         public void SweepFindsTheNewestUnreportedGraveWithinTheMaxAge()
         {
-            using var world = new TestWorld(WorldRole.Dedicated, "[0 - Meta]\nDebugLogging = true\n[6 - Corpse Run]\nCorpseRunMaxGraveAgeMinutes = 1\n");
+            using var world = new TestWorld(WorldRole.Dedicated, "[0 - Meta]\nDebugLogging = true\n[6 - Corpse Run]\nCorpseRunMaxGraveAgeMinutes = 1\nCorpseRunGateTtlMinutes = 0.25\n");
             ZNetPeer ann = WorldHost.AddPeer("Ann", "host-ann", false, Ground(300f, 0f));
             ZNetPeer bob = WorldHost.AddPeer("Bob", "host-bob", false, Ground(0f, 300f));
             ZNetPeer cid = WorldHost.AddPeer("Cid", "host-cid", false, Ground(-300f, 0f));
@@ -217,6 +217,11 @@ namespace EvnoBex.Tests
             Assert.Equal(2, ZDOMan.instance.GetPortalList().Count);
             Assert.True(TestWorld.Logged($"for player {Id(bob)}, but it is 2 game-minutes old - no gate"));
             Assert.True(TestWorld.Logged($"for player {Id(cid)} has no time of death yet"));
+            // Closed by its time-out while the grave still stands, the swept grave's gate stays closed.
+            world.RunFor(15f);
+            Assert.Empty(ZDOMan.instance.GetPortalList());
+            world.RunFor(10f);
+            Assert.Empty(ZDOMan.instance.GetPortalList());
             Assert.Empty(EngineLoop.Exceptions);
         }
 

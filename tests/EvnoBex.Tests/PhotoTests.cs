@@ -104,7 +104,7 @@ namespace EvnoBex.Tests
             Assert.Empty(EngineLoop.Exceptions);
         }
 
-        // Job 12: the background pass photographs two loaded portals a lap; the refresh re-photographs loaded ones only when on.
+        // Job 12: the background pass photographs two loaded portals a lap; the refresh re-photographs three loaded ones in turn, only when on.
         [Fact]
         public void BackgroundPassBackfillsTwoALapAndRefreshesOnTheInterval()
         {
@@ -124,9 +124,14 @@ namespace EvnoBex.Tests
             Assert.All(fresh, z => Photo(z));
             EngineLoop.RunFor(45f, 0.1f);
             Assert.Equal(3, stale.GetByteArray(Snap, null).Length);
+            ZDO[] all = fresh.Append(stale).ToArray();
+            foreach (ZDO z in all) z.Set(Snap, new byte[] { 1, 2, 3 });
             Configuration.snapshotRefreshIntervalMinutes.Value = 1;
             EngineLoop.RunFor(11f, 0.1f);
-            Photo(stale);
+            Assert.Equal(3, all.Count(HasPhoto));
+            // The next refresh goes on to the fourth loaded portal.
+            EngineLoop.RunFor(70f, 0.1f);
+            Assert.All(all, z => Photo(z));
             Assert.Empty(EngineLoop.Exceptions);
         }
 

@@ -123,9 +123,9 @@ namespace EvnoBex.Tests
             Assert.Empty(EngineLoop.Exceptions);
         }
 
-        // Typed portal text becomes the PIN for the ZDO's owner ("" removes it) and leaves the name; a non-owner writes nothing.
+        // Typed portal text becomes the PIN ("" removes it) and leaves the name; a ZDO another peer owns is claimed first.
         [Fact]
-        public void TypedPortalText_SetsAndRemovesThePin_ForTheOwnerOnly()
+        public void TypedPortalText_SetsAndRemovesThePin_ClaimingTheZdo()
         {
             using var world = new TestWorld();
             TeleportWorld portal = Portal(new Vector3(12f, 31f, 44f));
@@ -142,10 +142,10 @@ namespace EvnoBex.Tests
 
             ZNetPeer other = WorldHost.AddPeer("Other", "other-host", false, Vector3.zero);
             zdo.SetOwner(other.m_uid);
-            int shown = Me.m_messages.Count;
             portal.SetText("9999");
-            Assert.Equal("", zdo.GetString("PortalPIN", ""));
-            Assert.Equal(shown, Me.m_messages.Count);
+            Assert.Equal("9999", zdo.GetString("PortalPIN", ""));
+            Assert.True(zdo.IsOwner());
+            Assert.Equal("Portal PIN set.", Me.m_messages.Last());
             Assert.Empty(EngineLoop.Exceptions);
         }
 
