@@ -113,8 +113,8 @@ namespace EvnoBex
                 if (_running != null) { Say(args, "galrotro_scatter: already scattering - let it finish first."); return; }
 
                 int count = 25; float radius = 2000f;
-                if (args.Length > 1 && !int.TryParse(args[1], out count)) count = 25;
-                if (args.Length > 2 && !float.TryParse(args[2], out radius)) radius = 2000f;
+                if (args.Length > 1 && int.TryParse(args[1], out int typedCount)) count = typedCount;
+                if (args.Length > 2 && float.TryParse(args[2], out float typedRadius)) radius = typedRadius;
                 count = Mathf.Clamp(count, 1, MaxPerCommand);
                 radius = Mathf.Clamp(radius, 50f, 10000f);
 
