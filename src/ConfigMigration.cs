@@ -8,8 +8,9 @@ namespace EvnoBex
 {
     // Carries a player's settings across a version that renamed or re-sectioned configuration keys.
     //
-    // Begin() snapshots the existing file raw, before the plugin binds its entries. If the file is stamped with an
-    // older ConfigVersion, it is backed up beside the original as "<file>.v<version>.bak" and the moves are planned.
+    // Begin() snapshots the existing file raw, before the plugin binds its entries. If the file is older than the
+    // current ConfigVersion (a file with no stamp counts as 0), it is backed up beside the original as
+    // "<file>.v<version>.bak" and the moves are planned.
     //
     // Finish() runs after the plugin's own Bind() calls. It writes each carried value onto its new key, reports the
     // old settings that are no longer bound anywhere, stamps the current ConfigVersion and Save()s the file.
@@ -18,7 +19,7 @@ namespace EvnoBex
         public const int CurrentConfigVersion = 2;
 
         private static int _fileVersion;     // the file's own ConfigVersion BEFORE this run ; 0 = the file had no stamp
-        private static bool _migrating;      // a stamped file older than CurrentConfigVersion exists
+        private static bool _migrating;      // an existing file older than CurrentConfigVersion (no stamp counts as 0)
 
         private static string Slot(string section, string key)
         {

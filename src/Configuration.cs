@@ -241,8 +241,8 @@ namespace EvnoBex
             width = 640;
             height = 360;
             string raw = cameraResolution?.Value ?? "";
-            int x = raw.IndexOf('x');
-            if (x > 0 && int.TryParse(raw.Substring(0, x), out int w) && int.TryParse(raw.Substring(x + 1), out int h) && w >= 16 && h >= 16)
+            int separator = raw.IndexOf('x');
+            if (separator > 0 && int.TryParse(raw.Substring(0, separator), out int w) && int.TryParse(raw.Substring(separator + 1), out int h) && w >= 16 && h >= 16)
             {
                 width = w;
                 height = h;

@@ -220,12 +220,12 @@ public static class GalrotroPinIcon
         _scanned = true;
         try
         {
-            var modDir = Path.Combine(Path.GetDirectoryName(Plugin.Instance.Info.Location) ?? "", LibraryFolder);
-            if (Directory.Exists(modDir))
+            var libraryDir = Path.Combine(Path.GetDirectoryName(Plugin.Instance.Info.Location) ?? "", LibraryFolder);
+            if (Directory.Exists(libraryDir))
             {
-                foreach (var featureFile in Directory.GetFiles(modDir, "*.png", SearchOption.TopDirectoryOnly))
+                foreach (var pngPath in Directory.GetFiles(libraryDir, "*.png", SearchOption.TopDirectoryOnly))
                 {
-                    Register(featureFile);
+                    Register(pngPath);
                 }
             }
             LocalNames.Sort(StringComparer.OrdinalIgnoreCase);
@@ -256,10 +256,10 @@ public static class GalrotroPinIcon
         Sprite? sprite = null;
         try
         {
-            var modPath = Path.Combine(Path.GetDirectoryName(Plugin.Instance.Info.Location) ?? "", LegacyFileName);
-            if (File.Exists(modPath))
+            var legacyPath = Path.Combine(Path.GetDirectoryName(Plugin.Instance.Info.Location) ?? "", LegacyFileName);
+            if (File.Exists(legacyPath))
             {
-                sprite = LoadFrom(modPath, Path.GetFileNameWithoutExtension(LegacyFileName));
+                sprite = LoadFrom(legacyPath, Path.GetFileNameWithoutExtension(LegacyFileName));
             }
         }
         catch (Exception ex)
@@ -349,25 +349,25 @@ public static class GalrotroPinIcon
                 var shadowAlpha = Mathf.Clamp01(shadowRadius - dist) * shadow.a;
                 var shadowColour = new Color(shadow.r, shadow.g, shadow.b, shadowAlpha);
 
-                var edge = pixels[i];
-                var outAlpha = edge.a + shadowColour.a * (1f - edge.a);
+                var runePixel = pixels[i];
+                var outAlpha = runePixel.a + shadowColour.a * (1f - runePixel.a);
                 var composite = outAlpha > 0f
                     ? new Color(
-                        (edge.r * edge.a + shadowColour.r * shadowColour.a * (1f - edge.a)) / outAlpha,
-                        (edge.g * edge.a + shadowColour.g * shadowColour.a * (1f - edge.a)) / outAlpha,
-                        (edge.b * edge.a + shadowColour.b * shadowColour.a * (1f - edge.a)) / outAlpha,
+                        (runePixel.r * runePixel.a + shadowColour.r * shadowColour.a * (1f - runePixel.a)) / outAlpha,
+                        (runePixel.g * runePixel.a + shadowColour.g * shadowColour.a * (1f - runePixel.a)) / outAlpha,
+                        (runePixel.b * runePixel.a + shadowColour.b * shadowColour.a * (1f - runePixel.a)) / outAlpha,
                         outAlpha)
                     : Color.clear;
 
                 var ringAlpha = Mathf.Clamp01(ringHalf + 0.5f - Mathf.Abs(dist - ringR));
                 if (ringAlpha > 0f)
                 {
-                    var o = ringAlpha + composite.a * (1f - ringAlpha);
+                    var ringOutAlpha = ringAlpha + composite.a * (1f - ringAlpha);
                     composite = new Color(
-                        (ring.r * ringAlpha + composite.r * composite.a * (1f - ringAlpha)) / Mathf.Max(o, 1e-4f),
-                        (ring.g * ringAlpha + composite.g * composite.a * (1f - ringAlpha)) / Mathf.Max(o, 1e-4f),
-                        (ring.b * ringAlpha + composite.b * composite.a * (1f - ringAlpha)) / Mathf.Max(o, 1e-4f),
-                        o);
+                        (ring.r * ringAlpha + composite.r * composite.a * (1f - ringAlpha)) / Mathf.Max(ringOutAlpha, 1e-4f),
+                        (ring.g * ringAlpha + composite.g * composite.a * (1f - ringAlpha)) / Mathf.Max(ringOutAlpha, 1e-4f),
+                        (ring.b * ringAlpha + composite.b * composite.a * (1f - ringAlpha)) / Mathf.Max(ringOutAlpha, 1e-4f),
+                        ringOutAlpha);
                 }
                 pixels[i] = composite;
             }

@@ -19,7 +19,7 @@ namespace EvnoBex
             foreach (ZDO zdo in ZdoQuery.InZonesAround(centre, radius))
             {
                 Vector3 p = zdo.GetPosition();
-                if (zdo.m_uid != ignore && p.y <= 1000f && Flat(p, centre) <= radius)
+                if (zdo.m_uid != ignore && p.y <= PortalPlacement.DungeonHeight && Flat(p, centre) <= radius)
                 {
                     points.Add(p);
                 }

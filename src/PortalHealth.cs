@@ -239,7 +239,7 @@ namespace EvnoBex
                                || (zdo.GetString("EvnoBex_found", "") ?? "").Length > 0;
                     if (theirs) concealedFound++;
 
-                    if (probe != null && pos.y <= 1000f && !InsideLocation(pos, locations))
+                    if (probe != null && pos.y <= PortalPlacement.DungeonHeight && !InsideLocation(pos, locations))
                     {
                         float ground = probe.HeightAt(pos.x, pos.z);
                         if (pos.y < ground - BuriedMeters)
@@ -269,11 +269,10 @@ namespace EvnoBex
                     list.Add(zdo.m_uid);
                 }
 
-                bool isScattered = zdo.GetBool("GalrotroScattered", false);
-                if (isScattered) scattered.Add(zdo.m_uid);
+                if (zdo.GetBool("GalrotroScattered", false)) scattered.Add(zdo.m_uid);
 
                 // Dungeon portals sit far above the world surface; the terrain probe says nothing about them.
-                if (pos.y > 1000f)
+                if (pos.y > PortalPlacement.DungeonHeight)
                 {
                     found.Add(Make(Severity.Warning, "Interior",
                         $"portal '{name}' at {where} stands at dungeon height - a trip to it lands inside an instance.",
@@ -527,21 +526,19 @@ namespace EvnoBex
                     {
                         case "Buried":
                         {
-                            ZDOID target = id;
                             list.Add(new RepairAction
                             {
-                                Portal = target,
+                                Portal = id,
                                 Description = $"lift '{name}' at {where} to the ground",
-                                Apply = () => LiftToGround(target)
+                                Apply = () => LiftToGround(id)
                             });
                             break;
                         }
                         case "OversizedPhoto":
                         {
-                            ZDOID target = id;
                             list.Add(new RepairAction
                             {
-                                Portal = target,
+                                Portal = id,
                                 StripsPhoto = true,
                                 Description = $"strip the oversized photograph from '{name}' at {where} " +
                                               "(kept beside the snapshot; re-photographed on a later pass)",
@@ -552,10 +549,9 @@ namespace EvnoBex
                         }
                         case "UnknownIcon":
                         {
-                            ZDOID target = id;
                             list.Add(new RepairAction
                             {
-                                Portal = target,
+                                Portal = id,
                                 Description = $"clear the unknown icon '{zdo.GetString("GalrotroPinIcon", "")}' from '{name}' at {where}",
                                 Apply = () => ServerPeers.ClaimAndWrite(zdo, z => z.Set("GalrotroPinIcon", ""))
                             });

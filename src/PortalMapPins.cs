@@ -117,12 +117,12 @@ public static class PortalMapPins
                 return;
             }
 
-            // The hash is never null, so the null that Resume and Reset leave in _builtFrom always
+            // The blob is never null, so the null that Resume and Reset leave in _builtFrom always
             // fails the match below.
-            var hash = PortalRegistry.SyncedIndex.Value ?? "";
+            var blob = PortalRegistry.SyncedIndex.Value ?? "";
             int customRevision = GalrotroPinLibrary.Revision;
             int concealed = PortalRegistry.ConcealedRevision;
-            if (_builtEnabled == enabled && hash == _builtFrom &&
+            if (_builtEnabled == enabled && blob == _builtFrom &&
                 customRevision == _builtRevision && concealed == _builtConcealed) return;
 
             // Every change rebuilds all pins from scratch rather than updating only the ones that
@@ -135,17 +135,17 @@ public static class PortalMapPins
             // A configured value of 100 or above gets the Icon4 pin type, with its sprite taken
             // from GalrotroPinIcon.Get.
             bool builtIn = (int)configured < 100;
-            var builtInType = builtIn ? (Minimap.PinType)(int)configured : Minimap.PinType.Icon4;
+            var builtInType = builtIn ? (Minimap.PinType)configured : Minimap.PinType.Icon4;
             var customSprite = builtIn ? null : GalrotroPinIcon.Get(configured);
 
             foreach (var e in PortalRegistry.GetEntries())
             {
                 // e.Icon is a per-portal sprite name; when it does not resolve, the configured icon is used.
-                var bookSprite = GalrotroPinIcon.GetByName(e.Icon);
-                var sprite = bookSprite ?? customSprite;
+                var portalSprite = GalrotroPinIcon.GetByName(e.Icon);
+                var sprite = portalSprite ?? customSprite;
                 // A per-portal sprite takes precedence over both the configured built-in type and
                 // the configured custom sprite.
-                var pinType = bookSprite != null ? Minimap.PinType.Icon4 : builtInType;
+                var pinType = portalSprite != null ? Minimap.PinType.Icon4 : builtInType;
                 var pin = Minimap.instance.AddPin(e.Pos, pinType, e.Tag ?? "", false, false);
                 // A failed AddPin is skipped, so Pins never holds a null.
                 if (pin == null) continue;
@@ -155,7 +155,7 @@ public static class PortalMapPins
 
             // The stored values are updated only after every pin is added; if an exception is
             // thrown, they stay unchanged and the next tick retries.
-            _builtFrom = hash;
+            _builtFrom = blob;
             _builtRevision = customRevision;
             _builtConcealed = concealed;
             _builtEnabled = enabled;

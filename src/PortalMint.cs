@@ -90,13 +90,13 @@ public static class PortalMint
                 z.Set("HasFieldsWearNTear", true);
                 // Both the WearNTear field and the ZDO's current health are set to the same large
                 // value, so the spawned piece starts at that health.
-                z.Set("WearNTear.m_health", 1000000000f);
+                z.Set("WearNTear.m_health", PortalGuard.ImmuneHealth);
                 z.Set("WearNTear.m_noSupportWear", false);
                 z.Set("WearNTear.m_noRoofWear", false);
                 z.Set("WearNTear.m_snowDamageImmune", true);
                 z.Set("WearNTear.m_ashDamageImmune", true);
                 z.Set("WearNTear.m_burnable", false);
-                z.Set(ZDOVars.s_health, 1000000000f);
+                z.Set(ZDOVars.s_health, PortalGuard.ImmuneHealth);
                 z.Set("EvnoBex_immune", true);
             }
         });

@@ -10,7 +10,7 @@ namespace EvnoBex
     /// </summary>
     public static class PortalPlacement
     {
-        private const float DungeonHeight = 1000f;
+        public const float DungeonHeight = 1000f;
         private const float EntranceReach = 128f;
         private const float ExitReach = 4f;
 

@@ -14,15 +14,15 @@ namespace EvnoBex
     /// can't be kept current client-side, because PIN-ness lives in the server's private PortalPIN key.
     /// 
     /// Wire format (one blob in one synced value):
-    ///   byte  INDEX_FORMAT_VERSION
+    ///   byte  IndexFormatVersion
     ///   int   count
     ///   then per entry: ZDOID | string tag | string creator | Vec3 pos | Quat rot | bool locked
     ///   then, appended (absent from a server still running the older format - its blob simply ends here):
-    ///     byte  INDEX_EXT_VERSION
+    ///     byte  ExtensionVersion
     ///     int   icon count
     ///     then per icon: int index | string icon
     ///   then, appended after the icons:
-    ///     byte  CREATOR_EXT_VERSION
+    ///     byte  CreatorExtensionVersion
     ///     int   count
     ///     then per entry, in row order: long creator id
     /// </summary>
@@ -332,11 +332,11 @@ namespace EvnoBex
             var icons = new List<string>();
             for (int i = 0; i < portals.Count; i++)
             {
-                string iconPath = portals[i].GetString("GalrotroPinIcon", "");
-                if (!string.IsNullOrEmpty(iconPath))
+                string iconName = portals[i].GetString("GalrotroPinIcon", "");
+                if (!string.IsNullOrEmpty(iconName))
                 {
                     marked.Add(i);
-                    icons.Add(iconPath);
+                    icons.Add(iconName);
                 }
             }
             pkg.Write(ExtensionVersion);

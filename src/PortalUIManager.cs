@@ -273,16 +273,16 @@ namespace EvnoBex
             GalrotroUITheme.DrawWindow(win, "PIN Required");
             Rect body = GalrotroUITheme.Body(win);
 
-            float pad = body.y;
+            float y = body.y;
             float rowH = GalrotroUITheme.S(24f);
             float fieldH = GalrotroUITheme.S(30f);
 
-            GUI.Label(new Rect(body.x, pad, body.width, rowH), _pinTarget.Tag, GalrotroUITheme.SubTitle);
-            pad += rowH + 10f;
+            GUI.Label(new Rect(body.x, y, body.width, rowH), _pinTarget.Tag, GalrotroUITheme.SubTitle);
+            y += rowH + 10f;
 
             GUI.SetNextControlName(PinModalFieldName);
             _pinModalInput = GUI.PasswordField(
-                new Rect(body.x, pad, body.width, fieldH), _pinModalInput, '*', 10, GalrotroUITheme.Field);
+                new Rect(body.x, y, body.width, fieldH), _pinModalInput, '*', 10, GalrotroUITheme.Field);
 
             if (_focusPinModalPending)
             {
@@ -592,9 +592,9 @@ namespace EvnoBex
 
             try {
                 PortalPinIcon style = Configuration.portalPinIcon.Value;
-                bool styled = (int)style < 100;
-                Minimap.PinType type = styled ? (Minimap.PinType)style : Minimap.PinType.Icon4;
-                Sprite icon = styled ? null : GalrotroPinIcon.Get(style);
+                bool builtIn = (int)style < 100;
+                Minimap.PinType type = builtIn ? (Minimap.PinType)style : Minimap.PinType.Icon4;
+                Sprite icon = builtIn ? null : GalrotroPinIcon.Get(style);
 
                 foreach (var e in MarkableEntries()) {
                     // A portal the admin gave its own bundled icon wears it;
@@ -841,16 +841,16 @@ namespace EvnoBex
                 : _previewTex != null && _previewTex.height > 0 ? (float)_previewTex.width / _previewTex.height
                 : 16f / 9f;
 
-            float consume = 80f;
+            float sideRoom = 80f;
             float chrome = 36f + GalrotroUITheme.TitleHeight + GalrotroUITheme.FooterHeight;
 
-            float maxW = Mathf.Max(240f, Screen.width - 48f - consume);
+            float maxW = Mathf.Max(240f, Screen.width - 48f - sideRoom);
             float maxH = Mathf.Max(160f, Screen.height - 48f - chrome);
             float w = maxW;
             float h = w / aspect;
             if (h > maxH) { h = maxH; w = h * aspect; }
 
-            float totalW = w + consume;
+            float totalW = w + sideRoom;
             float totalH = h + chrome;
             Rect win = new Rect(
                 Mathf.Round((Screen.width - totalW) * 0.5f),
@@ -1014,34 +1014,34 @@ namespace EvnoBex
 
         private void DrawConfigUI()
         {
-            float ew = Mathf.Min(Screen.width - 80f, GalrotroUITheme.S(540f));
-            float eh = Mathf.Min(Screen.height - 80f, GalrotroUITheme.S(520f));
+            float w = Mathf.Min(Screen.width - 80f, GalrotroUITheme.S(540f));
+            float h = Mathf.Min(Screen.height - 80f, GalrotroUITheme.S(520f));
             Rect win = new Rect(
-                Mathf.Round((Screen.width - ew) * 0.5f),
-                Mathf.Round((Screen.height - eh) * 0.5f), ew, eh);
+                Mathf.Round((Screen.width - w) * 0.5f),
+                Mathf.Round((Screen.height - h) * 0.5f), w, h);
 
             GalrotroUITheme.DrawWindow(win, "Portal Configuration");
             Rect body = GalrotroUITheme.Body(win);
 
-            float pad = body.y;
+            float y = body.y;
             float labelH = GalrotroUITheme.S(20f);
             float fieldH = GalrotroUITheme.S(28f);
             float btnW = GalrotroUITheme.S(200f);
 
-            GUI.Label(new Rect(body.x, pad, body.width, labelH), "Portal name", GalrotroUITheme.Header);
-            pad += labelH + 4f;
+            GUI.Label(new Rect(body.x, y, body.width, labelH), "Portal name", GalrotroUITheme.Header);
+            y += labelH + 4f;
             GUI.SetNextControlName(ConfigNameFieldName);
-            _configName = GUI.TextField(new Rect(body.x, pad, body.width, fieldH), _configName, 20, GalrotroUITheme.Field);
+            _configName = GUI.TextField(new Rect(body.x, y, body.width, fieldH), _configName, 20, GalrotroUITheme.Field);
 
-            pad += fieldH + 16f;
+            y += fieldH + 16f;
 
             // --- Icon row -------------------------------------------------
             // The first icons inline, then a pullout for the rest; applied
             // like the name and the PIN, when Save is pressed.
             var choices = ConfigIconChoices();
             if (choices.Count > 1) {
-                GUI.Label(new Rect(body.x, pad, body.width, labelH), "Map icon", GalrotroUITheme.Header);
-                pad += labelH + 4f;
+                GUI.Label(new Rect(body.x, y, body.width, labelH), "Map icon", GalrotroUITheme.Header);
+                y += labelH + 4f;
 
                 float cell = GalrotroUITheme.S(44f);
                 int perRow = Mathf.Max(1, Mathf.FloorToInt(body.width / cell));
@@ -1049,7 +1049,7 @@ namespace EvnoBex
                 bool overflow = choices.Count > inline;
                 int shown = overflow ? inline - 1 : choices.Count;   // last cell in-row is the button
 
-                Rect gridArea = new Rect(body.x, pad, body.width, cell * IconRowsInline);
+                Rect gridArea = new Rect(body.x, y, body.width, cell * IconRowsInline);
                 int picked = DrawIconGrid(gridArea, choices, shown, perRow, cell);
                 if (picked >= 0) {
                     _configIcon = choices[picked];
@@ -1061,33 +1061,33 @@ namespace EvnoBex
                     if (GUI.Button(moreRect, $"+{choices.Count - shown}\n▸", GalrotroUITheme.Button))
                         _iconPulloutOpen = !_iconPulloutOpen;
                 }
-                pad += gridArea.height + 4f;
+                y += gridArea.height + 4f;
 
-                GUI.Label(new Rect(body.x, pad, body.width, labelH),
+                GUI.Label(new Rect(body.x, y, body.width, labelH),
                     ConfigIconLabel(_configIcon, GalrotroPinIcon.GetByName(_configIcon)), GalrotroUITheme.Value);
-                pad += labelH + 12f;
+                y += labelH + 12f;
             } else {
                 _iconPulloutOpen = false;
             }
 
             // PIN lock + the favourite heart on one row.
             float toggleW = Mathf.Min(btnW, (body.width - 12f) * 0.5f);
-            Rect toggleRect = new Rect(body.x, pad, toggleW, fieldH);
-            Rect favToggleRect = new Rect(body.x + toggleW + 12f, pad, toggleW, fieldH);
+            Rect toggleRect = new Rect(body.x, y, toggleW, fieldH);
+            Rect favToggleRect = new Rect(body.x + toggleW + 12f, y, toggleW, fieldH);
             if (GUI.Button(toggleRect, _configHasPin ? "PIN lock:  ON" : "PIN lock:  OFF", GalrotroUITheme.Button))
                 _configHasPin = !_configHasPin;
             if (GUI.Button(favToggleRect, _configFavorite ? "Favorite:  ON" : "Favorite:  OFF", GalrotroUITheme.Button))
                 _configFavorite = !_configFavorite;
-            float fm2 = fieldH - GalrotroUITheme.S(10f);
+            float heartSize = fieldH - GalrotroUITheme.S(10f);
             GalrotroUITheme.DrawHeartMark(
-                new Rect(favToggleRect.x + 6f, favToggleRect.y + (fieldH - fm2) * 0.5f, fm2, fm2), _configFavorite);
-            pad += fieldH + 12f;
+                new Rect(favToggleRect.x + 6f, favToggleRect.y + (fieldH - heartSize) * 0.5f, heartSize, heartSize), _configFavorite);
+            y += fieldH + 12f;
 
             if (_configHasPin) {
-                GUI.Label(new Rect(body.x, pad, body.width, labelH), "PIN", GalrotroUITheme.Header);
-                pad += labelH + 4f;
+                GUI.Label(new Rect(body.x, y, body.width, labelH), "PIN", GalrotroUITheme.Header);
+                y += labelH + 4f;
                 GUI.SetNextControlName(ConfigPinFieldName);
-                _configPin = GUI.TextField(new Rect(body.x, pad, btnW, fieldH),
+                _configPin = GUI.TextField(new Rect(body.x, y, btnW, fieldH),
                     _configPin, 10, GalrotroUITheme.Field);
             }
 
@@ -1100,10 +1100,10 @@ namespace EvnoBex
             {
                 string pinToSave = _configHasPin ? _configPin : "";
 
-                ZNetView portal = CurrentSourcePortal.GetComponent<ZNetView>();
-                ZDO zdo = portal.GetZDO();
-                if (!portal.IsOwner())
-                    portal.ClaimOwnership();
+                ZNetView view = CurrentSourcePortal.GetComponent<ZNetView>();
+                ZDO zdo = view.GetZDO();
+                if (!view.IsOwner())
+                    view.ClaimOwnership();
 
                 zdo.Set(ZDOVars.s_tag, _configName);
                 zdo.Set("PortalPIN", pinToSave);

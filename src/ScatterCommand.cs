@@ -166,13 +166,13 @@ namespace EvnoBex
         private static bool FindSpot(float radius, List<Vector3> placed, out Vector3 pos)
         {
             pos = Vector3.zero;
-            float seaLevel = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
+            float seaLevel = GroundProbe.WaterLevel;
             for (int attempt = 0; attempt < PlacementAttempts; attempt++)
             {
                 // uniform over the disc area (sqrt on the radius) rather than clumping at the centre
-                float a = UnityEngine.Random.Range(0f, Mathf.PI * 2f);
-                float r = Mathf.Sqrt(UnityEngine.Random.value) * radius;
-                float x = Mathf.Cos(a) * r, z = Mathf.Sin(a) * r;
+                float angle = UnityEngine.Random.Range(0f, Mathf.PI * 2f);
+                float distance = Mathf.Sqrt(UnityEngine.Random.value) * radius;
+                float x = Mathf.Cos(angle) * distance, z = Mathf.Sin(angle) * distance;
                 float ground = WorldGenerator.instance.GetHeight(x, z);
                 if (ground <= seaLevel + 1f) continue; // underwater or no solid ground - try again
 
