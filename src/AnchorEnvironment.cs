@@ -41,7 +41,7 @@ namespace EvnoBex
         private static bool _announced;
 
         private static EnvSetup _env;
-        private static BiomeSector _envBiome;
+        private static BiomeSector _envSector;
         private static long _envPeriod = long.MinValue;
 
         private static bool _saved;
@@ -78,7 +78,7 @@ namespace EvnoBex
                 _envFailed = false;
                 _announced = false;
                 _envPeriod = long.MinValue;
-                _envBiome = null;
+                _envSector = null;
 
                 _env = ResolveEnv(anchorPos);
 
@@ -185,7 +185,7 @@ namespace EvnoBex
                 {
                     _announced = true;
                     Plugin.Log.LogInfo("EvnoBex: anchored sky applied at (" + _pos.x.ToString("0") + "," + _pos.z.ToString("0") +
-                        "): env '" + _env.m_name + "', biome " + _envBiome + ", weather objects " + (_kit != null ? _kit.transform.childCount : 0) + ".");
+                        "): env '" + _env.m_name + "', biome " + _envSector + ", weather objects " + (_kit != null ? _kit.transform.childCount : 0) + ".");
                 }
             }
             catch (Exception e)
@@ -256,47 +256,47 @@ namespace EvnoBex
         // the anchor's environment, so a destination takes its own sun.
         private static void Apply(EnvMan em, EnvSetup env, Vector3 camPos)
         {
-            float df = em.m_smoothDayFraction;
-            float a = Mathf.Pow(Mathf.Max(1f - Mathf.Clamp01(df / 0.25f), Mathf.Clamp01((df - 0.75f) / 0.25f)), 0.5f);
-            float b = Mathf.Pow(Mathf.Clamp01(1f - Mathf.Abs(df - 0.5f) / 0.25f), 0.5f);
-            float c = Mathf.Min(Mathf.Clamp01(1f - (df - 0.26f) / (0f - em.m_sunHorizonTransitionL)), Mathf.Clamp01(1f - (df - 0.26f) / em.m_sunHorizonTransitionH));
-            float d = Mathf.Min(Mathf.Clamp01(1f - (df - 0.74f) / (0f - em.m_sunHorizonTransitionH)), Mathf.Clamp01(1f - (df - 0.74f) / em.m_sunHorizonTransitionL));
-            float blends = a + b + c + d;
+            float dayFraction = em.m_smoothDayFraction;
+            float night = Mathf.Pow(Mathf.Max(1f - Mathf.Clamp01(dayFraction / 0.25f), Mathf.Clamp01((dayFraction - 0.75f) / 0.25f)), 0.5f);
+            float day = Mathf.Pow(Mathf.Clamp01(1f - Mathf.Abs(dayFraction - 0.5f) / 0.25f), 0.5f);
+            float morning = Mathf.Min(Mathf.Clamp01(1f - (dayFraction - 0.26f) / (0f - em.m_sunHorizonTransitionL)), Mathf.Clamp01(1f - (dayFraction - 0.26f) / em.m_sunHorizonTransitionH));
+            float evening = Mathf.Min(Mathf.Clamp01(1f - (dayFraction - 0.74f) / (0f - em.m_sunHorizonTransitionH)), Mathf.Clamp01(1f - (dayFraction - 0.74f) / em.m_sunHorizonTransitionL));
+            float blends = night + day + morning + evening;
             if (blends <= 0f) return;
             blends = 1f / blends;
-            a *= blends; b *= blends; c *= blends; d *= blends;
+            night *= blends; day *= blends; morning *= blends; evening *= blends;
 
             Light light = em.m_dirLight;
-            light.transform.rotation = Quaternion.Euler(-90f + env.m_sunAngle, 0f, 0f) * Quaternion.Euler(0f, -90f, 0f) * Quaternion.Euler(-90f + 360f * df, 0f, 0f);
+            light.transform.rotation = Quaternion.Euler(-90f + env.m_sunAngle, 0f, 0f) * Quaternion.Euler(0f, -90f, 0f) * Quaternion.Euler(-90f + 360f * dayFraction, 0f, 0f);
             Vector3 skyboxSunDir = -light.transform.forward;
-            light.intensity = env.m_lightIntensityDay * b + env.m_lightIntensityNight * a;
-            if (a > 0f) light.transform.rotation = light.transform.rotation * Quaternion.Euler(180f, 0f, 0f);
+            light.intensity = env.m_lightIntensityDay * day + env.m_lightIntensityNight * night;
+            if (night > 0f) light.transform.rotation = light.transform.rotation * Quaternion.Euler(180f, 0f, 0f);
             light.transform.position = camPos - light.transform.forward * 3000f;
 
             Color lightCol = new Color(0f, 0f, 0f, 0f);
-            lightCol += env.m_sunColorNight * a;
-            if (b > 0f)
+            lightCol += env.m_sunColorNight * night;
+            if (day > 0f)
             {
-                lightCol += env.m_sunColorDay * b;
-                lightCol += env.m_sunColorMorning * c;
-                lightCol += env.m_sunColorEvening * d;
+                lightCol += env.m_sunColorDay * day;
+                lightCol += env.m_sunColorMorning * morning;
+                lightCol += env.m_sunColorEvening * evening;
             }
             light.color = lightCol;
 
-            Color fog = new Color(0f, 0f, 0f, 0f) + env.m_fogColorNight * a + env.m_fogColorDay * b + env.m_fogColorMorning * c + env.m_fogColorEvening * d;
+            Color fog = new Color(0f, 0f, 0f, 0f) + env.m_fogColorNight * night + env.m_fogColorDay * day + env.m_fogColorMorning * morning + env.m_fogColorEvening * evening;
             RenderSettings.fogColor = fog;
             Color fogSun = new Color(0f, 0f, 0f, 0f);
-            fogSun += env.m_fogColorSunNight * a;
-            if (b > 0f)
+            fogSun += env.m_fogColorSunNight * night;
+            if (day > 0f)
             {
-                fogSun += env.m_fogColorSunDay * b;
-                fogSun += env.m_fogColorSunMorning * c;
-                fogSun += env.m_fogColorSunEvening * d;
+                fogSun += env.m_fogColorSunDay * day;
+                fogSun += env.m_fogColorSunMorning * morning;
+                fogSun += env.m_fogColorSunEvening * evening;
             }
-            fogSun = Color.Lerp(fog, fogSun, Mathf.Clamp01(Mathf.Max(a, b) * 3f));
-            RenderSettings.fogDensity = env.m_fogDensityNight * a + env.m_fogDensityDay * b + env.m_fogDensityMorning * c + env.m_fogDensityEvening * d;
+            fogSun = Color.Lerp(fog, fogSun, Mathf.Clamp01(Mathf.Max(night, day) * 3f));
+            RenderSettings.fogDensity = env.m_fogDensityNight * night + env.m_fogDensityDay * day + env.m_fogDensityMorning * morning + env.m_fogDensityEvening * evening;
             RenderSettings.ambientMode = AmbientMode.Flat;
-            RenderSettings.ambientLight = Color.Lerp(env.m_ambColorNight, env.m_ambColorDay, b);
+            RenderSettings.ambientLight = Color.Lerp(env.m_ambColorNight, env.m_ambColorDay, day);
 
             Shader.SetGlobalVector(SkyboxSunDir, skyboxSunDir);
             Shader.SetGlobalVector(SunDir, -light.transform.forward);
@@ -336,7 +336,7 @@ namespace EvnoBex
             if (sector == null) return _env;
 
             long period = (long)ZNet.instance.GetTimeSeconds() / Math.Max(1L, em.m_environmentDuration);
-            if (period == _envPeriod && sector == _envBiome && _env != null) return _env;
+            if (period == _envPeriod && sector == _envSector && _env != null) return _env;
 
             List<EnvEntry> envs = em.GetAvailableEnvironments(sector);
             if (envs == null || envs.Count == 0) return _env;
@@ -360,7 +360,7 @@ namespace EvnoBex
             if (pick == null) return _env;
 
             _envPeriod = period;
-            _envBiome = sector;
+            _envSector = sector;
             _env = pick;
             RebuildWeather();
             return pick;
@@ -405,15 +405,15 @@ namespace EvnoBex
 
                 if (_env.m_envObject != null)
                 {
-                    GameObject e = Clone(_env.m_envObject, _pos);
-                    if (e != null) e.name = "W_" + e.name;
+                    GameObject envObject = Clone(_env.m_envObject, _pos);
+                    if (envObject != null) envObject.name = "W_" + envObject.name;
                 }
                 if (_env.m_psystems != null)
                 {
                     foreach (GameObject p in _env.m_psystems)
                     {
-                        GameObject o = Clone(p, _pos);
-                        if (o != null) o.name = "W_" + o.name;
+                        GameObject psClone = Clone(p, _pos);
+                        if (psClone != null) psClone.name = "W_" + psClone.name;
                     }
                 }
             }

@@ -91,9 +91,8 @@ namespace EvnoBex
             if (_atlasTex == null) _atlasTex = GalrotroRuneTexture.GenerateRuneAtlas(Color.white);
             if (_softTex == null) _softTex = GalrotroRuneTexture.GenerateSoftTrail(Color.white);
 
-            Texture2D runes = _atlasTex, soft = _softTex;
-            Material runeMat = GalrotroRuneMaterial.GetOrCreateRuneMaterial(runes, Colour);
-            Material glowMat = GalrotroRuneMaterial.GetOrCreateRuneMaterial(soft, Colour);
+            Material runeMat = GalrotroRuneMaterial.GetOrCreateRuneMaterial(_atlasTex, Colour);
+            Material glowMat = GalrotroRuneMaterial.GetOrCreateRuneMaterial(_softTex, Colour);
 
             if (runeMat == null || glowMat == null)
             {
@@ -266,11 +265,11 @@ namespace EvnoBex
             FadeInOut(_sigilRunes);
             Atlas(_sigilRunes);
 
-            ParticleSystemRenderer r2 = go.GetComponent<ParticleSystemRenderer>();
-            r2.renderMode = ParticleSystemRenderMode.Billboard;
-            r2.material = runeMat;
-            r2.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-            r2.receiveShadows = false;
+            ParticleSystemRenderer runesRenderer = go.GetComponent<ParticleSystemRenderer>();
+            runesRenderer.renderMode = ParticleSystemRenderMode.Billboard;
+            runesRenderer.material = runeMat;
+            runesRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            runesRenderer.receiveShadows = false;
         }
 
         // A head circling the portal leaves two trails: soft glow particles
@@ -402,12 +401,12 @@ namespace EvnoBex
             Charge = Mathf.Max(0f, Charge - Time.deltaTime * 1.4f);
 
             float intensity = Configuration.vfxIntensity != null ? Configuration.vfxIntensity.Value : 1f;
-            float fs = Configuration.vfxBrightness != null ? Configuration.vfxBrightness.Value : 1f;
-            float c = Mathf.Clamp01(Charge) * _wake;
-            float glow = fs * Mathf.Lerp(0.35f, 1f, _wake) * (1f + 1.2f * c);
+            float brightness = Configuration.vfxBrightness != null ? Configuration.vfxBrightness.Value : 1f;
+            float wakeCharge = Mathf.Clamp01(Charge) * _wake;
+            float glow = brightness * Mathf.Lerp(0.35f, 1f, _wake) * (1f + 1.2f * wakeCharge);
 
-            _spin += Time.deltaTime * (18f + 150f * c) * _wake;
-            _swirlAngle += Time.deltaTime * (0.9f + 2.6f * c) * _wake;
+            _spin += Time.deltaTime * (18f + 150f * wakeCharge) * _wake;
+            _swirlAngle += Time.deltaTime * (0.9f + 2.6f * wakeCharge) * _wake;
 
             // Drop trail particles as the swirl head moves. The gap between
             // glyph drops shrinks with intensity and swirl density, so the
@@ -447,7 +446,7 @@ namespace EvnoBex
             if (_veil != null)
             {
                 ParticleSystem.EmissionModule em = _veil.emission;
-                em.rateOverTime = (26f + 120f * c) * _wake * intensity;
+                em.rateOverTime = (26f + 120f * wakeCharge) * _wake * intensity;
                 ParticleSystem.MainModule main = _veil.main;
                 main.startColor = ColourBand(glow);
             }
@@ -455,7 +454,7 @@ namespace EvnoBex
             if (_sigilRunes != null)
             {
                 ParticleSystem.EmissionModule em = _sigilRunes.emission;
-                em.rateOverTime = (14f + 50f * c) * _wake * intensity;
+                em.rateOverTime = (14f + 50f * wakeCharge) * _wake * intensity;
                 ParticleSystem.MainModule main = _sigilRunes.main;
                 main.startColor = ColourBand(glow);
             }
@@ -487,7 +486,7 @@ namespace EvnoBex
                 main.startColor = Tint(Colour, glow * 0.8f);
             }
 
-            float width = (1f + 1.8f * c) * _wake * Mathf.Sqrt(intensity);
+            float width = (1f + 1.8f * wakeCharge) * _wake * Mathf.Sqrt(intensity);
             Width(_ringA, 0.055f * width);
             Width(_ringB, 0.04f * width);
             Width(_sigil, 0.07f * width);

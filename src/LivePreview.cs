@@ -177,7 +177,7 @@ namespace EvnoBex
                 _pitch = Mathf.Clamp(_pitch + dyPixels * LookDegreesPerPixel, -PitchLimit, PitchLimit);
                 // The fixed 8-degree downward tilt matches the rotation StartCamera gives the
                 // camera, so the look offsets start from the same view.
-                _cam.transform.rotation = _rot * Quaternion.Euler(8f + _pitch, _yaw, 0f);
+                _cam.transform.rotation = _rot * Quaternion.Euler(PlacementPatch.CameraPitch + _pitch, _yaw, 0f);
             }
             catch (Exception e)
             {
@@ -270,7 +270,7 @@ namespace EvnoBex
                             SectorSubscription.Renew(_pos);
                             // A client renews the subscription every five seconds of real time for
                             // as long as the session runs.
-                            nextRenew = Time.realtimeSinceStartup + 5f;
+                            nextRenew = Time.realtimeSinceStartup + SectorSubscription.RenewSeconds;
                         }
                     }
 
@@ -293,7 +293,7 @@ namespace EvnoBex
                     if (_viaServer && Time.realtimeSinceStartup >= nextRenew)
                     {
                         SectorSubscription.Renew(_pos);
-                        nextRenew = Time.realtimeSinceStartup + 5f;
+                        nextRenew = Time.realtimeSinceStartup + SectorSubscription.RenewSeconds;
                     }
 
                     // The camera starts once the area has settled, once the ground is
@@ -430,9 +430,9 @@ namespace EvnoBex
 
                 // Places the camera two units ahead along the portal's forward direction and 1.7
                 // up.
-                go.transform.position = _pos + _rot * Vector3.forward * 2.0f + Vector3.up * 1.7f;
-                go.transform.rotation = _rot * Quaternion.Euler(8f, 0f, 0f);
-                cam.fieldOfView = 78f;
+                go.transform.position = _pos + _rot * Vector3.forward * PlacementPatch.CameraForwardOffset + Vector3.up * PlacementPatch.CameraHeight;
+                go.transform.rotation = _rot * Quaternion.Euler(PlacementPatch.CameraPitch, 0f, 0f);
+                cam.fieldOfView = PlacementPatch.CameraFieldOfView;
                 cam.nearClipPlane = 0.15f;
                 // The far plane is set only when there was no main camera to copy it from.
                 if (source == null) cam.farClipPlane = 300f;

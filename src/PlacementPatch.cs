@@ -74,7 +74,7 @@ namespace EvnoBex
 
         #endregion
 
-        #region Portal creation cap (North Star, enforced at placement)
+        #region Portal creation cap (enforced at placement)
 
         [HarmonyPatch(typeof(Player), "UpdatePlacement")]
         [HarmonyPrefix]
@@ -422,7 +422,7 @@ namespace EvnoBex
             {
                 if (viaServer) SectorSubscription.Renew(pos);
 
-                float nextRenew = Time.realtimeSinceStartup + 5f;
+                float nextRenew = Time.realtimeSinceStartup + SectorSubscription.RenewSeconds;
                 float budget = Configuration.AnchorTimeoutSafe;
                 int settledStreak = 0;
                 int lastZdoCount = -1;
@@ -439,7 +439,7 @@ namespace EvnoBex
                     if (viaServer && Time.realtimeSinceStartup >= nextRenew)
                     {
                         SectorSubscription.Renew(pos);
-                        nextRenew = Time.realtimeSinceStartup + 5f;
+                        nextRenew = Time.realtimeSinceStartup + SectorSubscription.RenewSeconds;
                     }
 
                     int zdoCount = CountAnchorSectorZdos(pos);

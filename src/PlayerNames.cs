@@ -200,8 +200,8 @@ public static class PlayerNames
 					{
 						state.Buckets = new List<List<ZDO>> { new List<ZDO>(ZDOMan.instance.m_objectsByID.Values) };
 					}
-					int processed = BackfillZdosPerFrame;
-					while ((processed > 0) && (state.Bucket < state.Buckets.Count))
+					int remaining = BackfillZdosPerFrame;
+					while ((remaining > 0) && (state.Bucket < state.Buckets.Count))
 					{
 						List<ZDO> bucket = state.Buckets[state.Bucket];
 						if (state.Index >= bucket.Count)
@@ -211,7 +211,7 @@ public static class PlayerNames
 							continue;
 						}
 						ZDO zdo = bucket[state.Index++];
-						processed--;
+						remaining--;
 						state.Scanned++;
 						if ((zdo == null) || !zdo.IsValid())
 						{
@@ -482,11 +482,11 @@ public static class PlayerNames
                 {
                         return;
                 }
-                foreach (KeyValuePair<long, string> e in names)
+                foreach (KeyValuePair<long, string> entry in names)
                 {
-                        if (e.Key != 0 && !string.IsNullOrWhiteSpace(e.Value) && !IsPlaceholder(e.Value))
+                        if (entry.Key != 0 && !string.IsNullOrWhiteSpace(entry.Value) && !IsPlaceholder(entry.Value))
                         {
-                                Names[e.Key] = e.Value;
+                                Names[entry.Key] = entry.Value;
                         }
                 }
                 Configuration.LogDebug($"Player-name register: {Names.Count} names read from disk.");

@@ -84,26 +84,26 @@ namespace EvnoBex
                 return null;
             }
 
-            float grace = local.m_teleportCooldown;
-            if (grace > ArrivalGraceSeconds)
+            float sinceLanding = local.m_teleportCooldown;
+            if (sinceLanding > ArrivalGraceSeconds)
             {
-                Configuration.LogDebug($"A trip note was still standing {grace:0.0}s after this player landed, past the {ArrivalGraceSeconds}s grace. Treating this as an approach, not an arrival, and clearing it.");
+                Configuration.LogDebug($"A trip note was still standing {sinceLanding:0.0}s after this player landed, past the {ArrivalGraceSeconds}s grace. Treating this as an approach, not an arrival, and clearing it.");
                 ClearArrival();
                 return null;
             }
 
             if (_arrivedThrough != ZDOID.None && _arrivedThrough == portalId)
-                return $"matched the gate's ID, {grace:0.0}s after landing";
+                return $"matched the gate's ID, {sinceLanding:0.0}s after landing";
 
             // Landing spot near this gate, measured horizontally.
             Vector3 gateOffset = _arrivedPos - gate;
             gateOffset.y = 0f;
             if (gateOffset.sqrMagnitude <= ArrivalRadius * ArrivalRadius)
-                return $"matched the destination position, {grace:0.0}s after landing";
+                return $"matched the destination position, {sinceLanding:0.0}s after landing";
 
             // Shortly after landing, any gate in reach counts as the arrival.
-            if (grace <= UnidentifiedGraceSeconds)
-                return $"within the arrival window, {grace:0.0}s after landing";
+            if (sinceLanding <= UnidentifiedGraceSeconds)
+                return $"within the arrival window, {sinceLanding:0.0}s after landing";
 
             return null;
         }
@@ -166,7 +166,7 @@ namespace EvnoBex
         }
 
         // Runtime toggle: go through every loaded gate.
-        public static void RefreshLoadedPortals(bool rebuildGateway)
+        public static void RefreshLoadedPortals(bool rebuildRunes)
         {
             try
             {
@@ -176,7 +176,7 @@ namespace EvnoBex
                     if (portal == null)
                         continue;
 
-                    if (rebuildGateway && Configuration.enableCustomVFX.Value)
+                    if (rebuildRunes && Configuration.enableCustomVFX.Value)
                     {
                         var custom = portal.gameObject.GetComponent<EvnoBexRuneVFX>();
                         if (custom != null)
@@ -237,13 +237,13 @@ namespace EvnoBex
                         ? __instance.m_activationRange
                         : Mathf.Min(Configuration.menuOpenDistance.Value,
                             __instance.m_activationRange);
-                    float dwell = Mathf.Max(0f, Configuration.menuCloseMargin.Value);
+                    float closeMargin = Mathf.Max(0f, Configuration.menuCloseMargin.Value);
                     float closeDistance = plainUIVisible
-                        ? openDistance + dwell
+                        ? openDistance + closeMargin
                         : openDistance;
                     var offset = localPlayer.transform.position - gate;
                     offset.y = 0f;
-                    bool withinHorizontal2 = offset.magnitude <= closeDistance;
+                    bool withinHorizontal = offset.magnitude <= closeDistance;
 
                     float verticalOffset = localPlayer.transform.position.y - __instance.transform.position.y;
 
@@ -251,8 +251,8 @@ namespace EvnoBex
                         ? Mathf.Max(0.25f, Configuration.menuVerticalDistance.Value)
                         : 2f;
                     if (plainUIVisible)
-                        maxVertical += dwell;
-                    localInRange = withinHorizontal2 && Mathf.Abs(verticalOffset) <= maxVertical;
+                        maxVertical += closeMargin;
+                    localInRange = withinHorizontal && Mathf.Abs(verticalOffset) <= maxVertical;
 
                     // A player standing above the gate with something solid
                     // in between is on another floor, not at the gate.
