@@ -75,9 +75,9 @@ namespace EvnoBex
             if (!_active || system == null) return false;
             if (!Configuration.anchoredSpawning.Value) return false;
             if (ZoneSystem.instance == null || Player.m_localPlayer == null) return false;
-            Vector2s theirs = ZoneSystem.GetZone(((Component)system).transform.position);
+            Vector2s theirs = ZoneSystem.GetZone(system.transform.position);
             Vector2s ours = ZoneSystem.GetZone(_pos);
-            return Mathf.Abs(theirs.x - ours.x) <= 1 && Mathf.Abs(theirs.y - ours.y) <= 1;
+            return Mathf.Abs(theirs.x - ours.x) <= SpawnRing && Mathf.Abs(theirs.y - ours.y) <= SpawnRing;
         }
 
         // UpdateSpawning only does its work for the zone's owner. An anchored zone nobody lives in

@@ -105,10 +105,10 @@ namespace EvnoBex
                 RegisterCommands();
                 if (ZRoutedRpc.instance != null)
                 {
-                    ZRoutedRpc.instance.Register<ZDOID>(ClaimRpc, new Action<long, ZDOID>(RPC_Claim));
-                    ZRoutedRpc.instance.Register<ZPackage>(RevealRpc, new Action<long, ZPackage>(RPC_Reveal));
-                    ZRoutedRpc.instance.Register<string>(CommandRpc, new Action<long, string>(RPC_Command));
-                    ZRoutedRpc.instance.Register<string>(ReportRpc, new Action<long, string>(RPC_Report));
+                    ZRoutedRpc.instance.Register<ZDOID>(ClaimRpc, RPC_Claim);
+                    ZRoutedRpc.instance.Register<ZPackage>(RevealRpc, RPC_Reveal);
+                    ZRoutedRpc.instance.Register<string>(CommandRpc, RPC_Command);
+                    ZRoutedRpc.instance.Register<string>(ReportRpc, RPC_Report);
                 }
                 if (ZNet.instance == null || !ZNet.instance.IsServer()) return;
 
@@ -234,13 +234,13 @@ namespace EvnoBex
         {
             try
             {
-                long player = who.PlayerId;
-                if (player == 0) return; // no player ID yet
+                long playerId = who.PlayerId;
+                if (playerId == 0) return; // no player ID yet
 
                 // The list is built first so the signature covers exactly what will be SENT.
                 List<ZDO> mine = new List<ZDO>();
                 foreach (ZDO zdo in gates)
-                    if (IsFoundBy(zdo, player)) mine.Add(zdo);
+                    if (IsFoundBy(zdo, playerId)) mine.Add(zdo);
 
                 long sig = Signature(mine);
                 if (!force && Pushed.TryGetValue(who.PeerId, out long last) && last == sig) return; // nothing changed
@@ -530,7 +530,7 @@ namespace EvnoBex
             {
                 if (!FindSpot(probe, water, radius, existing, out Vector3 pos)) return false;
 
-                PortalPlacement.Placement placement = PortalPlacement.Find(pos, 0.5f, SeedSettleRadius, 6f, ZDOID.None, null, 2f);
+                PortalPlacement.Placement placement = PortalPlacement.Find(pos, 0.5f, SeedSettleRadius, SeedClearance, ZDOID.None, null, 2f);
 
                 // The biome goes into the name, so a gate found on its own still reads as a place.
                 Heightmap.Biome biome = Heightmap.Biome.None;
@@ -716,7 +716,7 @@ namespace EvnoBex
         }
 
         // The SERVER runs the command itself; a CLIENT sends a request and prints the answer when it arrives.
-        private static void RunLocalOrRoute(Terminal.ConsoleEventArgs args, string verb, string a, string b)
+        private static void RunLocalOrRoute(Terminal.ConsoleEventArgs args, string verb, string countArg, string radiusArg)
         {
             try
             {
@@ -729,7 +729,7 @@ namespace EvnoBex
 
                 if (ZNet.instance.IsServer())
                 {
-                    string report = verb == "seed" ? RunSeed(ParseInt(a, 25), ParseFloat(b, 4000f), 0)
+                    string report = verb == "seed" ? RunSeed(ParseInt(countArg, 25), ParseFloat(radiusArg, 4000f), 0)
                                   : verb == "clear"          ? RunClear()
                                   :                            RunStatus();
                     Say(args, report);
@@ -737,7 +737,7 @@ namespace EvnoBex
                 }
 
                 string request = verb == "seed"
-                    ? "seed " + ParseInt(a, 25).ToString(CultureInfo.InvariantCulture) + " " + ParseFloat(b, 4000f).ToString("0.###", CultureInfo.InvariantCulture)
+                    ? "seed " + ParseInt(countArg, 25).ToString(CultureInfo.InvariantCulture) + " " + ParseFloat(radiusArg, 4000f).ToString("0.###", CultureInfo.InvariantCulture)
                     : verb;
                 ZRoutedRpc.instance?.InvokeRoutedRPC(CommandRpc, request);
                 Say(args, "Asked the server - its answer prints here when it arrives.");

@@ -411,9 +411,9 @@ namespace EvnoBex
                 TearDown(superseded);
                 Active.Remove(playerId);
             }
-            float radius = Configuration.corpseRunClearanceMeters.Value;
+            float clearance = Configuration.corpseRunClearanceMeters.Value;
             float minRoom = Configuration.corpseRunMinRoomMeters.Value;
-            float widened = Configuration.corpseRunSearchRadiusMeters.Value;
+            float searchRadius = Configuration.corpseRunSearchRadiusMeters.Value;
             float bedOffset = Configuration.corpseRunBedOffsetMeters.Value;
             float graveOffset = Configuration.corpseRunGraveOffsetMeters.Value;
             if (!TryResolveOrigin(playerId, pending, out Vector3 anchor, out bool atBed))
@@ -425,8 +425,8 @@ namespace EvnoBex
             PortalPlacement.Placement portal;
             try
             {
-                portal = PortalPlacement.Find(anchor, bedOffset, widened, radius, default(ZDOID), null, minRoom);
-                grave = PortalPlacement.Find(graveAnchor, graveOffset, widened, radius, pending.Tombstone, new Vector3[] { portal.Position }, minRoom);
+                portal = PortalPlacement.Find(anchor, bedOffset, searchRadius, clearance, default(ZDOID), null, minRoom);
+                grave = PortalPlacement.Find(graveAnchor, graveOffset, searchRadius, clearance, pending.Tombstone, new Vector3[] { portal.Position }, minRoom);
             }
             catch (Exception e)
             {
@@ -726,15 +726,15 @@ namespace EvnoBex
 
         private static void TearDown(Gate gate)
         {
-            ZDO a = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(gate.Origin) : null;
-            ZDO b = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(gate.Destination) : null;
-            if (a != null)
+            ZDO origin = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(gate.Origin) : null;
+            ZDO destination = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(gate.Destination) : null;
+            if (origin != null)
             {
-                PortalMint.Destroy(a);
+                PortalMint.Destroy(origin);
             }
-            if (b != null)
+            if (destination != null)
             {
-                PortalMint.Destroy(b);
+                PortalMint.Destroy(destination);
             }
         }
 

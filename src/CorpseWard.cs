@@ -11,7 +11,7 @@ using UnityEngine;
 namespace EvnoBex
 {
     /// <summary>
-    /// Arrival grace on a corpse-run trip (GALROTRO-005).
+    /// Arrival grace on a corpse-run trip.
     ///
     /// For a few seconds after arriving, the local player cannot be hit.
     /// Attacking anything ends the ward early.
@@ -20,8 +20,8 @@ namespace EvnoBex
     public static class CorpseWard
     {
         // -1 means not running. The clock does not start at the trigger but
-        // when the loading screen clears, so the window is two seconds of
-        // watchable time rather than two seconds an unwatchable screen ate.
+        // when the loading screen clears, so the whole window is watchable
+        // time rather than time an unwatchable screen ate.
         static float _until = -1f;
         /// <summary>
         /// True from arming until the first post-teleport frame consumes it; End also clears it.
@@ -44,7 +44,7 @@ namespace EvnoBex
             _until = -1f;
         }
 
-        /// <summary>Ends the window early, and quietly.</summary>
+        /// <summary>Ends the window, early or at expiry, and cancels a pending one; tells the player only when asked.</summary>
         static void End(string why, bool tellPlayer)
         {
             // Read before the reset, so ending an idle or merely pending ward clears state without

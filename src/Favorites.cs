@@ -12,7 +12,7 @@ using UnityEngine;
 namespace EvnoBex
 {
     /// <summary>
-    /// Star-marked portal favorites (GALROTRO-006).
+    /// Star-marked portal favorites.
     ///
     /// - Keyed by POSITION. Object ids are reassigned every time a world
     ///   loads, so they cannot identify a portal between sessions; its

@@ -119,7 +119,7 @@ namespace EvnoBex
         // ==================================================================
 
         /// <summary>
-        /// Publish everything the server has a valid, count-bounded, size-bounded set of files for.
+        /// Gather everything the server has a valid, count-bounded, size-bounded set of files for; PublishCatalogue sends it.
         /// One icon per PNG in the pack folder.
         /// </summary>
         public static int ScanServerPack()
@@ -693,7 +693,7 @@ namespace EvnoBex
                 }
 
                 // Re-validate the PNG here; the bytes came over the wire.
-                if (!ReadPngHeader(bytes, out int hw, out int hh) || hw > MaxIconDimension || hh > MaxIconDimension)
+                if (!ReadPngHeader(bytes, out int width, out int height) || width > MaxIconDimension || height > MaxIconDimension)
                 {
                     Plugin.Log.LogWarning("EvnoBex: a downloaded icon was not a PNG of a sensible size and was discarded.");
                     return;
@@ -704,7 +704,7 @@ namespace EvnoBex
                 Have.Add(hash);
                 Revision++;
                 GalrotroPinIcon.ForgetServerIcons();
-                Configuration.LogDebug("Icon " + hash + " received (" + hw + "x" + hh + ", " + bytes.Length + " bytes) and cached.");
+                Configuration.LogDebug("Icon " + hash + " received (" + width + "x" + height + ", " + bytes.Length + " bytes) and cached.");
             }
             catch (Exception ex)
             {
@@ -717,10 +717,10 @@ namespace EvnoBex
         {
             using (SHA1 sha = SHA1.Create())
             {
-                byte[] d = sha.ComputeHash(bytes);
+                byte[] digest = sha.ComputeHash(bytes);
                 StringBuilder sb = new StringBuilder(16);
                 for (int i = 0; i < 8; i++)
-                    sb.Append(d[i].ToString("x2"));
+                    sb.Append(digest[i].ToString("x2"));
                 return sb.ToString();
             }
         }

@@ -104,10 +104,10 @@ namespace EvnoBex
                     float dist = best * cell;
                     float core = Mathf.Clamp01(halfWidth + 0.5f - dist);
                     float glow = Mathf.Clamp01(1f - dist / halo);
-                    float a = Mathf.Max(core, 0.3f * glow * glow);
-                    if (a <= 0f)
+                    float alpha = Mathf.Max(core, 0.3f * glow * glow);
+                    if (alpha <= 0f)
                         continue;
-                    pixels[(oy + y) * stride + ox + x] = new Color(colour.r, colour.g, colour.b, colour.a * a);
+                    pixels[(oy + y) * stride + ox + x] = new Color(colour.r, colour.g, colour.b, colour.a * alpha);
                 }
             }
         }

@@ -77,10 +77,10 @@ namespace EvnoBex
                 if (h.WasPlaying)
                     h.System.Play(true);
             }
-            foreach (KeyValuePair<Light, bool> l in _lights)
+            foreach (KeyValuePair<Light, bool> entry in _lights)
             {
-                if (l.Key != null)
-                    l.Key.enabled = l.Value;
+                if (entry.Key != null)
+                    entry.Key.enabled = entry.Value;
             }
 
             _particles.Clear();

@@ -102,9 +102,9 @@ namespace EvnoBex
 
                 // The peer's own simulation reach: the distances it sent, else the defaults.
                 SimulationDistance sim = peer.m_peer.m_simulationDistance;
-                bool wire = sim.TotalSimulationDistance > 0;
-                int near = wire ? sim.NearSimulationDistance : ZoneCompat.ActiveArea;
-                int far  = wire ? sim.FarSimulationDistance  : ZoneCompat.ActiveDistantArea;
+                bool sentDistances = sim.TotalSimulationDistance > 0;
+                int near = sentDistances ? sim.NearSimulationDistance : ZoneCompat.ActiveArea;
+                int far  = sentDistances ? sim.FarSimulationDistance  : ZoneCompat.ActiveDistantArea;
 
                 // Nothing to add when the subscribed ring already lies within what the peer is sent anyway.
                 int peerRing = near + SnapshotAnchor.Ring;
@@ -117,9 +117,8 @@ namespace EvnoBex
                 {
                     for (int ix = subZone.x - SnapshotAnchor.Ring; ix <= subZone.x + SnapshotAnchor.Ring; ix++)
                     {
-                        Vector2s g = new Vector2s(ix, iy);
-                        GameObject unused;
-                        if (!ZoneSystem.instance.IsZoneGenerated(g) && ZoneSystem.instance.SpawnZone(g, ZoneSystem.SpawnMode.Ghost, out unused))
+                        Vector2s zone = new Vector2s(ix, iy);
+                        if (!ZoneSystem.instance.IsZoneGenerated(zone) && ZoneSystem.instance.SpawnZone(zone, ZoneSystem.SpawnMode.Ghost, out _))
                         { spawned = true; break; }
                     }
                     if (spawned) break;

@@ -30,21 +30,21 @@ namespace EvnoBex
                 Configuration.LogDebug("TeleportWorld_Interact_Prefix called.");
 
                 // Portals on the skip list are left entirely to vanilla.
-                ZNetView znv0 = __instance.GetComponent<ZNetView>();
-                if (znv0 == null || !znv0.IsValid()) return true;
-                if (SkippedPortals.IsSkipped(znv0.GetZDO())) return true;
+                ZNetView znv = __instance.GetComponent<ZNetView>();
+                if (znv == null || !znv.IsValid()) return true;
+                if (SkippedPortals.IsSkipped(znv.GetZDO())) return true;
 
                 // A corpse-run gate carries the player to their grave instead of opening the configuration.
-                if (CorpseRun.IsCorpseGate(znv0.GetZDO()))
+                if (CorpseRun.IsCorpseGate(znv.GetZDO()))
                 {
                     __result = CorpseRun.TravelToGrave(__instance);
                     return false;
                 }
 
                 // A concealed portal this character has not discovered yet is claimed instead of configured.
-                if (ConcealedPortals.IsUndiscoveredHere(znv0.GetZDO()))
+                if (ConcealedPortals.IsUndiscoveredHere(znv.GetZDO()))
                 {
-                    __result = ConcealedPortals.Claim(__instance, znv0.GetZDO());
+                    __result = ConcealedPortals.Claim(__instance, znv.GetZDO());
                     return false;
                 }
 

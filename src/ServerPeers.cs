@@ -39,12 +39,12 @@ namespace EvnoBex
             if (ZNet.instance == null || ZDOMan.instance == null) return results;
             try
             {
-                foreach (ZNetPeer c in ZNet.instance.GetPeers())
-                    if (c != null && c.IsReady() && c.m_characterID != ZDOID.None)
+                foreach (ZNetPeer peer in ZNet.instance.GetPeers())
+                    if (peer != null && peer.IsReady() && peer.m_characterID != ZDOID.None)
                     {
-                        ZDO character = ZDOMan.instance.GetZDO(c.m_characterID);
+                        ZDO character = ZDOMan.instance.GetZDO(peer.m_characterID);
                         if (character != null && character.IsValid())
-                            results.Add(new ConnectedCharacter(c.m_uid, character, false));
+                            results.Add(new ConnectedCharacter(peer.m_uid, character, false));
                     }
 
                 if (!ZNet.instance.IsDedicated() && Player.m_localPlayer != null)

@@ -59,12 +59,12 @@ public static class SnapshotAnchor
         try
         {
             // Any background terrain other than our own serves as the template.
-            TerrainLod? designer = null;
+            TerrainLod? template = null;
             foreach (var lod in UnityEngine.Object.FindObjectsOfType<TerrainLod>())
             {
-                if (lod != _distantLod) { designer = lod; break; }
+                if (lod != _distantLod) { template = lod; break; }
             }
-            if (designer == null)
+            if (template == null)
             {
                 return;
             }
@@ -72,10 +72,10 @@ public static class SnapshotAnchor
             var go = new GameObject("EvnoBex_AnchorTerrainLod");
             go.SetActive(false);
             var lodComponent = go.AddComponent<TerrainLod>();
-            lodComponent.m_terrainSize = designer.m_terrainSize;
-            lodComponent.m_regionsPerAxis = designer.m_regionsPerAxis;
-            lodComponent.m_vertexDistance = designer.m_vertexDistance;
-            lodComponent.m_material = designer.m_material;
+            lodComponent.m_terrainSize = template.m_terrainSize;
+            lodComponent.m_regionsPerAxis = template.m_regionsPerAxis;
+            lodComponent.m_vertexDistance = template.m_vertexDistance;
+            lodComponent.m_material = template.m_material;
             // Never re-centre on the camera; it stays at the anchor.
             lodComponent.m_updateStepDistance = float.MaxValue;
             go.SetActive(true);
@@ -84,9 +84,9 @@ public static class SnapshotAnchor
             lodComponent.m_lastPoint = new Vector3(Mathf.Round(position.x / step) * step, 0f, Mathf.Round(position.z / step) * step);
 
             // Mark every heightmap for rebuilding at the new point.
-            foreach (var pile in lodComponent.m_heightmaps)
+            foreach (var heightmap in lodComponent.m_heightmaps)
             {
-                pile.m_state = TerrainLod.HeightmapState.NeedsRebuild;
+                heightmap.m_state = TerrainLod.HeightmapState.NeedsRebuild;
             }
             lodComponent.m_heightmapState = TerrainLod.HeightmapState.NeedsRebuild;
 
@@ -151,11 +151,11 @@ public static class SnapshotAnchor
 
             var anchorZone = ZoneSystem.GetZone(_position);
             var watchZone = ZoneSystem.GetZone(ZNet.instance.GetReferencePosition());
-            var tallRing = ZoneCompat.ActiveArea + Ring;
-            if (Mathf.Abs(anchorZone.x - watchZone.x) <= tallRing
-                && Mathf.Abs(anchorZone.y - watchZone.y) <= tallRing)
+            var coveredRing = ZoneCompat.ActiveArea + Ring;
+            if (Mathf.Abs(anchorZone.x - watchZone.x) <= coveredRing
+                && Mathf.Abs(anchorZone.y - watchZone.y) <= coveredRing)
             {
-                return; // inside the tall ring the pass finds the sector itself
+                return; // inside the covered ring the pass finds the sector itself
             }
 
             var before = currentNearObjects.Count;
