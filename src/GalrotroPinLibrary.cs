@@ -753,7 +753,6 @@ namespace EvnoBex
         /// </summary>
         public static int Reload()
         {
-            PackEntries.Clear();
             GalrotroPinIcon.Reset();
             int count = ScanServerPack();
             PublishCatalogue();

@@ -92,7 +92,7 @@ namespace EvnoBex
         {
             List<ZDO> found = new List<ZDO>();
             int area = Mathf.CeilToInt(Mathf.Clamp(radius, 0f, 10000f) / ZoneSystem.ZoneSize);
-            ZDOMan.instance?.FindSectorObjects(ZoneSystem.GetZone(centre), area, 0, found);
+            ZoneCompat.FindSector(ZoneSystem.GetZone(centre), area, 0, found);
             return found;
         }
 
